@@ -18,7 +18,7 @@ static class Program {
             try {
                 staged = ProtectedProductRuntime.ReadEmbedded(typeof(Program).Assembly)
                     ?? throw new InvalidDataException("protected_profile_unconfigured");
-                var stagedMode = args[0] == "--staged-repair" ? DesktopHostMode.MaintenanceRepair : args[0] == "--staged-uninstall" ? DesktopHostMode.MaintenanceUninstall : DesktopHostMode.Update;
+                var stagedMode = args[0] == "--staged-repair" ? DesktopHostMode.Repair : args[0] == "--staged-uninstall" ? DesktopHostMode.Uninstall : DesktopHostMode.Update;
                 var stagedArchive = args[1];
                 var session = ProductSetupSession.ForCurrentUser(staged);
                 using var requested = ProductUpdateHandoff.Accept(stagedArchive, session, mode: stagedMode).GetAwaiter().GetResult();
@@ -35,7 +35,7 @@ static class Program {
         catch (InvalidDataException) { return 2; }
         ApplicationConfiguration.Initialize();
         string language = request.UiLanguage ?? new UiLanguagePreferences(UiLanguagePreferences.DefaultDirectory).Resolve(null);
-        bool silent = request.Mode is DesktopHostMode.SilentUpdate or DesktopHostMode.AutomaticUpdate;
+        bool silent = request.Mode is DesktopHostMode.SnoozeUpdates or DesktopHostMode.CheckUpdates;
         StartupIntegrityLease? startup = null;
         try {
             ProductSetupSession? session = null;
@@ -46,7 +46,7 @@ static class Program {
                 if (silent) return 4;
                 // Update and recovery still open their form with an empty flow and exit 0. Every
                 // other mode reports that no package is available and exits 4.
-                if (request.Mode is DesktopHostMode.Update or DesktopHostMode.MaintenanceRecovery) {
+                if (request.Mode is DesktopHostMode.Update or DesktopHostMode.Recover) {
                     using var unavailable = new MaintenanceForm(request.Mode, language, new DesktopMaintenanceFlow(null, null), false);
                     Application.Run(unavailable);
                     return 0;
@@ -66,7 +66,7 @@ static class Program {
                 && UpdateWire.Read<JsonElement>(ProductSetupSession.ReadBounded(uninstall), 65536).GetProperty("state").GetString() != "complete";
             // An automatic route that finds any install, integrity, repair or uninstall trace lets
             // the user choose an action. Closing the chooser without a choice exits 0.
-            if (request.Mode == DesktopHostMode.AutomaticRoute
+            if (request.Mode == DesktopHostMode.Automatic
                 && (File.Exists(Path.Combine(session.Installation, "MLDD-INSTALL.json"))
                     || File.Exists(Path.Combine(session.Installation, "MLDD-INTEGRITY.json"))
                     || Directory.Exists(session.Installation + ".mldd-repair") || interruptedUninstall)) {
@@ -75,13 +75,13 @@ static class Program {
                 if (choices.Selection is null) return 0;
                 request = request with { Mode = choices.Selection.Value };
             }
-            var mode = request.Mode == DesktopHostMode.AutomaticRoute
+            var mode = request.Mode == DesktopHostMode.Automatic
                 ? ProductDelivery.AutomaticMode(AppContext.BaseDirectory, session.Installation) : request.Mode;
             // Modes outside this list read the installed state first and then hold a "desktop"
             // integrity lease. The finally block releases it.
-            if (mode is not (DesktopHostMode.Activation or DesktopHostMode.Configuration
-                or DesktopHostMode.MaintenanceRecovery or DesktopHostMode.MaintenanceUninstall
-                or DesktopHostMode.MaintenanceRepair or DesktopHostMode.Cleanup))
+            if (mode is not (DesktopHostMode.Install or DesktopHostMode.Configure
+                or DesktopHostMode.Recover or DesktopHostMode.Uninstall
+                or DesktopHostMode.Repair or DesktopHostMode.Cleanup))
             {
                 session.ReadInstalled();
                 startup = runtime.Open(session.Installation, "desktop");
@@ -93,8 +93,8 @@ static class Program {
                 var observed = session.ReadInstalled();
                 using var feedTransport = Transport();
                 var coverage = new ProductReleaseCoverage(session.Installation, observed.Installed.Metadata.Release, observed.Policy);
-                var client = new UpdateClient(session.Cache, observed.Policy, feedTransport, coverage, observerFeed: coverage);
-                if (mode == DesktopHostMode.AutomaticUpdate) client.Check(false).GetAwaiter().GetResult();
+                var client = new UpdateClient(session.Cache, observed.Policy, feedTransport, coverage, feed: coverage);
+                if (mode == DesktopHostMode.CheckUpdates) client.Check(false).GetAwaiter().GetResult();
                 else client.Later();
                 client.WriteCadHint();
                 return 0;
@@ -106,15 +106,15 @@ static class Program {
                 MessageBox.Show(language == "el" ? "Υπάρχει ήδη ανοικτό παράθυρο MinoZa." : "A MinoZa window is already open.", "MinoZa");
                 return 3;
             }
-            if (mode is DesktopHostMode.MaintenanceUninstall or DesktopHostMode.MaintenanceRepair) {
+            if (mode is DesktopHostMode.Uninstall or DesktopHostMode.Repair) {
                 using var transport = Transport();
                 var delivery = new ProductDelivery(runtime, session, transport);
-                var selectionResult = DeliveryProgress.RunMedia(language, (select, selectCatalog, choose, token) => mode == DesktopHostMode.MaintenanceRepair
+                var selectionResult = DeliveryProgress.RunMedia(language, (select, selectCatalog, choose, token) => mode == DesktopHostMode.Repair
                     ? ProductRepair.Prepare(session, token, (target, ct) => delivery.Open(Environment.ProcessPath!, target, mode, select, ct, selectCatalog, choose))
                     : ProductUninstall.Prepare(session, token, (target, ct) => delivery.Open(Environment.ProcessPath!, target, mode, select, ct, selectCatalog, choose)));
                 var maintenanceExecutor = ProductUninstall.IsInstalledHost(selectionResult)
                     ? ProductUpdateHandoff.ParentExecutor(selectionResult, language)
-                    : mode == DesktopHostMode.MaintenanceRepair
+                    : mode == DesktopHostMode.Repair
                     ? ProductRepair.ExternalExecutor(selectionResult)
                     : ProductUninstall.ExternalExecutor(selectionResult);
                 using var form = new MaintenanceForm(mode, language, new DesktopMaintenanceFlow(MaintenanceSettings.FromInstallation(selectionResult.State.Installed, false), maintenanceExecutor), false);
@@ -122,11 +122,11 @@ static class Program {
                 // Exit code 71 tells the caller that a handoff was accepted.
                 return form.HandoffAccepted ? 71 : 0;
             }
-            if (mode is DesktopHostMode.Update or DesktopHostMode.UpdateSettings) {
+            if (mode is DesktopHostMode.Update or DesktopHostMode.Updates) {
                 var observed = session.ReadInstalled();
                 var coverage = new ProductReleaseCoverage(session.Installation, observed.Installed.Metadata.Release, observed.Policy);
                 using var transport = Transport();
-                using var form = new ReleaseNotesForm(new UpdateClient(session.Cache, observed.Policy, transport, coverage, observerFeed: coverage), false, language, async cancellation => {
+                using var form = new ReleaseNotesForm(new UpdateClient(session.Cache, observed.Policy, transport, coverage, feed: coverage), false, language, async cancellation => {
                     // The continuation stays on the UI thread because it creates and shows a
                     // dialog.
                     var selection = await Task.Run(() => ProductUpdateHandoff.Prepare(session, coverage, cancellation), cancellation).ConfigureAwait(true);
@@ -143,20 +143,20 @@ static class Program {
                 Application.Run(form);
                 return form.HandoffAccepted ? 71 : 0;
             }
-            if (mode == DesktopHostMode.MaintenanceRecovery) {
+            if (mode == DesktopHostMode.Recover) {
                 using var transport = Transport();
                 var delivery = new ProductDelivery(runtime, session, transport);
                 var recovery = DeliveryProgress.Run(language, (select, token) =>
-                    session.OpenRecovery((target, ct) => delivery.Open(Environment.ProcessPath!, target, DesktopHostMode.MaintenanceRecovery, select, ct), token));
+                    session.OpenRecovery((target, ct) => delivery.Open(Environment.ProcessPath!, target, DesktopHostMode.Recover, select, ct), token));
                 using var form = new MaintenanceForm(mode, language, recovery, false);
                 Application.Run(form);
                 return form.HandoffAccepted ? 71 : 0;
             }
-            if (mode == DesktopHostMode.Configuration) {
+            if (mode == DesktopHostMode.Configure) {
                 using var transport = Transport();
                 var delivery = new ProductDelivery(runtime, session, transport);
                 var configuration = DeliveryProgress.RunMedia(language, (select, selectCatalog, choose, token) =>
-                    ProductConfiguration.Prepare(session, (target, ct) => delivery.Open(Environment.ProcessPath!, target, DesktopHostMode.Configuration, select, ct, selectCatalog, choose), token: token));
+                    ProductConfiguration.Prepare(session, (target, ct) => delivery.Open(Environment.ProcessPath!, target, DesktopHostMode.Configure, select, ct, selectCatalog, choose), token: token));
                 using var form = new ConfigurationForm(language, configuration);
                 Application.Run(form);
                 return 0;
@@ -166,17 +166,17 @@ static class Program {
                 Application.Run(form);
                 return 0;
             }
-            using var application = (Form)ActivationUi.Create(mode == DesktopHostMode.Activation,
+            using var application = (Form)ActivationUi.Create(mode == DesktopHostMode.Install,
                 language, false, async (target, enabled, configure) => {
                     using var deliveryTransport = Transport();
                     var delivery = new ProductDelivery(runtime, session, deliveryTransport);
                     if (configure) {
                         var configured = await DeliveryProgress.RunMedia(language,
                             (select, selectCatalog, choose, token) => ProductConfiguration.Prepare(session,
-                                (selected, ct) => delivery.Open(Environment.ProcessPath!, selected, DesktopHostMode.Configuration, select, ct, selectCatalog, choose), token: token)).Apply(target, enabled);
+                                (selected, ct) => delivery.Open(Environment.ProcessPath!, selected, DesktopHostMode.Configure, select, ct, selectCatalog, choose), token: token)).Apply(target, enabled);
                         return configured;
                     }
-                    var archive = DeliveryProgress.Run(language, (select, token) => delivery.Open(Environment.ProcessPath!, target, DesktopHostMode.Activation, select, token));
+                    var archive = DeliveryProgress.Run(language, (select, token) => delivery.Open(Environment.ProcessPath!, target, DesktopHostMode.Install, select, token));
                     // The continuation returns to the UI thread. The old lease is then disposed
                     // before a new one is opened on the fresh installation, and the finally block
                     // releases that new one.

@@ -8,6 +8,14 @@ namespace MinoZa.Licensing.Lab;
 /// </summary>
 public sealed record LeaseClaims { public required int Schema{get;init;} public required string Issuer{get;init;} public required string Product{get;init;} public required string Environment{get;init;} public required string Organization{get;init;} public required string Subject{get;init;} public required string Device{get;init;} public required string Session{get;init;} public required string Nonce{get;init;} public required string Activation{get;init;} public required string LeaseId{get;init;} public required string Kind{get;init;} public required string Reason{get;init;} public required string CredentialHash{get;init;} public required long IssuedAt{get;init;} public required long NotBefore{get;init;} public required long RefreshAfter{get;init;} public required long ExpiresAt{get;init;} public required long Sequence{get;init;} public required int MinRelease{get;init;} public required int MaxRelease{get;init;} public required string[] Features{get;init;} }
 /// <summary>
+/// On a first activation Activation is "" and Credential carries the activation code.
+/// </summary>
+public sealed record LeaseRequest { public required int Schema{get;init;} public required string Product{get;init;} public required string Environment{get;init;} public required string Organization{get;init;} public required string Subject{get;init;} public required string Device{get;init;} public required string Session{get;init;} public required string Nonce{get;init;} public required int Release{get;init;} public required string Activation{get;init;} public required string Credential{get;init;} }
+/// <summary>
+/// Payload and Signature are base64url; Credential is "" in a denial.
+/// </summary>
+public sealed record SignedEnvelope { public required string Algorithm{get;init;} public required string KeyId{get;init;} public required string Payload{get;init;} public required string Signature{get;init;} public required string Credential{get;init;} }
+/// <summary>
 /// Read accepts 1 to 16384 bytes and depth 8. It rejects repeated property names at any nesting
 /// level, compared ordinally, before binding. Unknown names are rejected and names must be
 /// camelCase with exact case.

@@ -74,7 +74,7 @@ public sealed class DesktopMaintenanceFlow(MaintenanceSettings? settings, IRevie
     readonly MaintenancePlan? initialRecovery;
     readonly SemaphoreSlim running = new(1, 1);
 
-    DesktopMaintenanceFlow(MaintenancePlan initial, IReviewedMaintenanceExecutor executor) : this(null, executor)
+    DesktopMaintenanceFlow(MaintenancePlan initial, IReviewedMaintenanceExecutor executor) : this((MaintenanceSettings?)null, executor)
         => initialRecovery = initial;
 
     public static DesktopMaintenanceFlow ForInitialRecovery(VerifiedFileSetupPackage package, string target, IReviewedMaintenanceExecutor executor)

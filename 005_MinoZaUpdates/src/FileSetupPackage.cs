@@ -52,11 +52,23 @@ public sealed class VerifiedFileSetupPackage
         // Copies every public key array, so later changes to the caller's policy keys cannot
         // change verification.
         UpdatePolicy stablePolicy = policy with { PublicKeys = policy.PublicKeys.ToDictionary(x => x.Key, x => x.Value.ToArray()) };
+        (ReleaseManifest release, byte[] inner, byte[] metadata) = VerifyArchive(signedManifest, stablePolicy, archivePath, mode);
+        // The staged hash must equal the one in the signed manifest.
+        if (staged.PackageSha256 != release.Package.Sha256) throw new InvalidDataException("setup_release");
+        VerifiedFileSetupPackage result = new(CheckedPath(staged.Directory), Path.GetFullPath(archivePath), signedManifest, stablePolicy, mode, inner, metadata);
+        using SetupReadLease lease = result.LockAndVerify();
+        return result;
+    }
+    /// <summary>
+    /// The archive half of Create, needing no staged directory, so ReviewedInstalledPackage.Inspect
+    /// proves a retained archive through the same checks.
+    /// </summary>
+    internal static (ReleaseManifest Release, byte[] Inner, byte[] Metadata) VerifyArchive(byte[] signedManifest, UpdatePolicy stablePolicy, string archivePath, DesktopHostMode mode)
+    {
         ManifestVerifier verifier = new(stablePolicy);
         ReleaseManifest release = verifier.Verify(signedManifest, DateTimeOffset.UtcNow, IsOriginalMode(mode));
-        // Only Update requires a newer release. The staged hash must equal the one in the signed
-        // manifest.
-        if (release.LicensedRelease != stablePolicy.InstalledLicensedRelease || !verifier.Compatible(release) || (mode == DesktopHostMode.Update && !verifier.Newer(release)) || staged.PackageSha256 != release.Package.Sha256) throw new InvalidDataException("setup_release");
+        // Only Update requires a newer release.
+        if (release.LicensedRelease != stablePolicy.InstalledLicensedRelease || !verifier.Compatible(release) || (mode == DesktopHostMode.Update && !verifier.Newer(release))) throw new InvalidDataException("setup_release");
         using FileStream archive = OpenArchive(archivePath, release);
         using ZipArchive zip = new(archive, ZipArchiveMode.Read);
         PackageStager.Preflight(zip);
@@ -64,9 +76,7 @@ public sealed class VerifiedFileSetupPackage
         byte[] metadata = ReadEntry(zip, "Installer/Payload/MLDD-RELEASE.json");
         ValidateDeclaration(zip, inner, metadata, release, stablePolicy.PackageContent);
         PackagedStartupIntegrity.Verify(zip, inner, metadata, release, stablePolicy);
-        VerifiedFileSetupPackage result = new(CheckedPath(staged.Directory), Path.GetFullPath(archivePath), signedManifest, stablePolicy, mode, inner, metadata);
-        using SetupReadLease lease = result.LockAndVerify();
-        return result;
+        return (release, inner, metadata);
     }
     /// <summary>
     /// Keeps read-only handles open with FileShare.Read until the lease is disposed. If any step

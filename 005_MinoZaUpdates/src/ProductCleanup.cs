@@ -9,13 +9,13 @@ namespace MinoZa.Updates;
 /// <summary>Conservative cleanup orchestration over only exact installer-owned artifacts.</summary>
 public sealed class ProductCleanup(ProductSetupSession session)
 {
-    public MaintenanceCleanupReport Preview(CancellationToken cancellation = default) => Locked(() =>
+    public MaintenanceCleanupReport Preview(CancellationToken cancellation = default) => Locked<MaintenanceCleanupReport>(() =>
     {
         var scan = Scan(cancellation); return new(
         [.. scan.Cache.Candidates.Select(x => new MaintenanceCleanupItem("package", x.Name, x.Bytes)),
          .. scan.Trees.Select(x => x.Item)], [], [.. scan.Preserved]);
     });
-    public MaintenanceCleanupReport Apply(MaintenanceCleanupReport reviewed, CancellationToken cancellation = default) => Locked(() =>
+    public MaintenanceCleanupReport Apply(MaintenanceCleanupReport reviewed, CancellationToken cancellation = default) => Locked<MaintenanceCleanupReport>(() =>
     {
         // Rescanning means an approved item is removed only if it is still a candidate now.
         // Approval alone never adds a tree.
@@ -77,7 +77,7 @@ public sealed class ProductCleanup(ProductSetupSession session)
                 if (Path.GetFileName(signature) != "release-" + ManifestVerifier.Digest(signed) + ".json") continue;
                 // Lifetime is ignored so that expired releases still identify packages already on
                 // disk.
-                var release = new ManifestVerifier(state.Policy).Verify(signed, DateTimeOffset.UtcNow, ignoreLifetime: true);
+                var release = new ManifestVerifier(state.Policy).Verify(signed, DateTimeOffset.UtcNow, historyOnly: true);
                 string zip = Path.Combine(session.Cache, "package-" + release.Package.Sha256 + ".zip");
                 var proof = ReviewedInstalledPackage.Inspect(state.Installed.Target, zip, signed, state.Policy, cancellation);
                 // Keyed by the inner manifest digest, which stage and backup records reference.

@@ -25,12 +25,12 @@ public sealed class ProductDelivery
 
     public async Task<VerifiedFileSetupPackage> Open(string imagePath, string target, DesktopHostMode mode, Func<string> selectArchive, CancellationToken cancellation = default, Func<string?>? selectCatalog = null, Func<OriginalArchiveAction>? chooseArchive = null)
     {
-        var verifier = new ManifestVerifier();
+        var verifier = new ManifestVerifier(session.Authority(target));
         // When selectCatalog returns null, the image path is read as the catalog.
         var signed = File.ReadAllBytes(selectCatalog?.Invoke() ?? imagePath);
         // The catalog must match the running profile's version and licensed release, and be
         // compatible.
-        ReleaseManifest Verify(byte[] bytes) { var m = verifier.Verify(bytes); if (m.Version != runtime.Profile.Version || m.LicensedRelease != runtime.Profile.LicensedRelease || !verifier.Compatible(m)) throw new InvalidDataException("product_delivery_catalog"); return m; }
+        ReleaseManifest Verify(byte[] bytes) { var m = verifier.Verify(bytes, DateTimeOffset.UtcNow); if (m.Version != runtime.Profile.Version || m.LicensedRelease != runtime.Profile.LicensedRelease || !verifier.Compatible(m)) throw new InvalidDataException("product_delivery_catalog"); return m; }
         var original = Verify(signed);
         var archive = await DownloadOriginal(original, cancellation);
         return await session.OpenArchive(signed, archive, target, mode, cancellation);

@@ -18,6 +18,18 @@ public static class ProductOriginalMaintenance
     }
 
     /// <summary>
+    /// The installed target, from the install receipt or, while a removal resumes without it, from
+    /// the uninstall marker.
+    /// </summary>
+    internal static string TargetHint(ProductSetupSession session)
+    {
+        var record = Path.Combine(session.Installation, "MLDD-INSTALL.json");
+        if (!File.Exists(record)) record = Path.Combine(session.Installation, ProductUninstall.Marker);
+        var target = UpdateWire.Read<System.Text.Json.JsonElement>(ProductSetupSession.ReadBounded(record), 65536).GetProperty("target").GetString();
+        return target is "AutoCADLT" or "GstarCAD" ? target : throw new InvalidDataException("product_target");
+    }
+
+    /// <summary>
     /// Keeps the catalog and archive in the cache and rebinds the package to the retained archive,
     /// so later steps use the cached copy.
     /// </summary>

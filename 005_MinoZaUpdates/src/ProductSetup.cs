@@ -3,7 +3,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 namespace MinoZa.Updates;
-public sealed class ProductSetupSession{
+public sealed partial class ProductSetupSession{
 private readonly ProtectedProductRuntime runtime;
 public string Installation{get;} public string Cache{get;} public string Choice{get;}
 public string Staging=>Path.Combine(Cache,"staging");
@@ -29,7 +29,7 @@ if(!Directory.Exists(Cache))throw new IOException("retained_package_missing");
 // release, is skipped; any other exception propagates.
 foreach(var path in Catalogs()){cancellation.ThrowIfCancellationRequested();try{
 var signed=ReadBounded(path);
-var manifest=new ManifestVerifier(policy).Verify(signed,DateTimeOffset.UtcNow,original:true);
+var manifest=new ManifestVerifier(policy).Verify(signed,DateTimeOffset.UtcNow,historyOnly:true);
 if(manifest.Version!=release.Version||manifest.ReleaseId!=release.ReleaseId)continue; var retained=Path.Combine(Cache,$"package-{manifest.Package.Sha256}.zip");
 // The retained archive must reproduce the exact manifest digest recorded in the install receipt,
 // not just the same version.

@@ -61,6 +61,9 @@ namespace MinoZa.Updates
         }
     }
 
+    /// <summary>One reviewed installed file and the startup groups that need it.</summary>
+    public sealed record ProtectedFileLayout(string Path, string[] Groups);
+
     /// <summary>Creates and applies the reviewed identity and update policy for one protected MLDD release.</summary>
     public sealed class ProtectedProductRuntime
     {

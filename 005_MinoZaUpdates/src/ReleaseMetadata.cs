@@ -56,6 +56,32 @@ public sealed class VerifiedInstalledRelease
 public static class InstalledReleaseMetadata
 {
     /// <summary>
+    /// Proves an installation made from the reviewed manifest for this target: the receipt names
+    /// both, and every managed file hashes to its manifest entry. A missing file throws
+    /// FileNotFoundException and a changed one managed_file_changed; both map to Repair.
+    /// </summary>
+    public static VerifiedInstalledRelease Read(string installation, byte[] reviewedManifest, string manifestSha256, string target, CancellationToken cancellation = default)
+    {
+        var root = CheckedPath(installation); var manifest = reviewedManifest.ToArray();
+        // The digest is taken over the copy, so the bytes checked are the bytes kept.
+        if (ManifestVerifier.Digest(manifest) != manifestSha256) throw new InvalidDataException("installed_manifest");
+        var host = target switch { "AutoCADLT" => "AutoCADLT2027", "GstarCAD" => "GstarCAD2025", _ => throw new InvalidDataException("installed_target") };
+        var files = UpdateWire.Read<System.Text.Json.JsonElement>(manifest, 65536).GetProperty("files");
+        // The kept metadata bytes must be the manifest's own MLDD-RELEASE.json, not a later re-read.
+        var metadataBytes = ReadSmall(Path.Combine(root, ReleaseMetadataContract.FileName)); var metadata = ReleaseMetadataContract.Read(metadataBytes);
+        if (!files.TryGetProperty(ReleaseMetadataContract.FileName, out var listed) || ManifestVerifier.Digest(metadataBytes) != listed.GetString()) throw new InvalidDataException("managed_file_changed");
+        var receipt = UpdateWire.Read<System.Text.Json.JsonElement>(ReadSmall(Path.Combine(root, "MLDD-INSTALL.json")), 65536);
+        // The helper is compared after ParseVersion, not as raw strings.
+        if (receipt.GetProperty("schema").GetInt32() != 1 || receipt.GetProperty("product").GetString() != metadata.Product || receipt.GetProperty("environment").GetString() != metadata.Environment || receipt.GetProperty("release").GetInt32() != metadata.Release || receipt.GetProperty("target").GetString() != target || receipt.GetProperty("manifestSHA256").GetString() != manifestSha256 || ManifestVerifier.ParseVersion(receipt.GetProperty("helper").GetString()) != ManifestVerifier.ParseVersion(metadata.HelperVersion) || !metadata.Hosts.Contains(host)) throw new InvalidDataException("installed_receipt");
+        foreach (var file in files.EnumerateObject())
+        {
+            cancellation.ThrowIfCancellationRequested(); ReleaseMetadataContract.ManagedName(file.Name);
+            using var stream = new FileStream(CheckedPath(Path.Combine(root, file.Name)), FileMode.Open, FileAccess.Read, FileShare.Read);
+            if (Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(stream)).ToLowerInvariant() != file.Value.GetString()) throw new InvalidDataException("managed_file_changed");
+        }
+        return new(root, metadataBytes, manifest, target, host, manifestSha256);
+    }
+    /// <summary>
     /// Size is checked before copying, so an empty file or one over 64 KiB is refused unread.
     /// </summary>
     private static byte[] ReadSmall(string path) { using var stream = new FileStream(CheckedPath(path), FileMode.Open, FileAccess.Read, FileShare.Read); if (stream.Length is < 1 or > 65536) throw new InvalidDataException("metadata_size"); using var memory = new MemoryStream(); stream.CopyTo(memory); return memory.ToArray(); }

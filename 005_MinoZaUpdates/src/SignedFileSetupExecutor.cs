@@ -120,6 +120,40 @@ public sealed record InitialFileSetupResult(string BinaryState, bool Retained, s
 }
 public sealed class SignedInitialFileSetup(VerifiedFileSetupPackage package, IFileSetupProcessRunner? process = null)
 {
+    /// <summary>
+    /// Resumes an interrupted first install from the verified original: the journal is proven under
+    /// the package lease, the signed file setup runs in Recover mode, and a commit counts as
+    /// complete once the installation verifies and its package is retained.
+    /// </summary>
+    public async Task<InitialFileSetupResult> Execute(string root, string target, string cache,
+        Func<string, long>? availableSpace, CancellationToken cancellation)
+    {
+        cancellation.ThrowIfCancellationRequested();
+        if (package.Mode != DesktopHostMode.Recover || target is not ("AutoCADLT" or "GstarCAD") || !Path.IsPathFullyQualified(root))
+            throw new InvalidDataException("initial_recovery_context");
+        using var sourceLease = package.LockAndVerify();
+        ValidateInitialJournal(root, target);
+        var r = await (process ?? new WindowsFileSetupProcessRunner()).Run(sourceLease.Script, DesktopHostMode.Recover, root, target, cancellation);
+        if (r.ExitCode != 0) throw new InvalidDataException("file_setup_failed");
+        // Exactly one result line is accepted; 17 is the length of "MLDD_FILE_RESULT=".
+        var lines = r.Output.Split('\n').Select(x => x.Trim()).Where(x =>
+            x.StartsWith("MLDD_FILE_RESULT=", StringComparison.Ordinal)).ToArray();
+        if (lines.Length != 1) throw new InvalidDataException("file_setup_result");
+        var result = UpdateWire.Read<JsonElement>(Encoding.UTF8.GetBytes(lines[0][17..]), 65_536);
+        string state = result.GetProperty("state").GetString() ?? "";
+        if (result.GetProperty("schema").GetInt32() != 1 || result.GetProperty("mode").GetString() != nameof(DesktopHostMode.Recover) ||
+            result.GetProperty("target").GetString() != target || result.GetProperty("manifestSHA256").GetString()
+                != package.ManifestSha256 || state is not ("committed" or "rolledBack"))
+            throw new InvalidDataException("file_setup_result");
+        // A rolled-back first install leaves no receipt behind.
+        if (state == "rolledBack")
+            return File.Exists(Path.Combine(root, "MLDD-INSTALL.json")) ? throw new InvalidDataException("initial_rollback_result") : new(state, false, null);
+        InstalledReleaseMetadata.Read(root, package.ReviewedManifest, package.ManifestSha256, target, cancellation);
+        // A commit whose package cannot be retained is reported as not complete, with the reason.
+        try { package.RetainInitial(root, target, cache, availableSpace, cancellation); return new(state, true, null); }
+        catch (Exception failure) when (failure is IOException or InvalidDataException or UnauthorizedAccessException)
+        { return new(state, false, failure.Message); }
+    }
     private void ValidateInitialJournal(string root, string target)
     {
         // The journal sits in a sibling directory named after the destination plus

@@ -215,7 +215,7 @@ public static class StartupIntegrityVerifier
             if (f is null) {
                 throw new InvalidDataException("integrity_file");
             }
-            _ = ReleaseMetadataContract.ManagedName(f.Path);
+            ReleaseMetadataContract.ManagedName(f.Path);
             PackageStager.ValidateName(f.Path);
             if (!names.Add(f.Path) ||
                 f.Path.Equals(FileName, StringComparison.OrdinalIgnoreCase) ||
@@ -235,4 +235,77 @@ public static class StartupIntegrityVerifier
 
     private static bool Token(string? value, int max) => value is not null && value.Length <= max &&
         Regex.IsMatch(value, "\\A[A-Za-z0-9][A-Za-z0-9._-]*\\z");
+}
+
+/// <summary>
+/// Read handles on the signed record, the public metadata and every file of one group, opened with
+/// FileShare.Read and held until Dispose, so no verified file can be replaced while they are held.
+/// </summary>
+public sealed class StartupIntegrityLease : IDisposable
+{
+    private readonly List<FileStream> handles;
+
+    private StartupIntegrityLease(List<FileStream> held) => handles = held;
+
+    public static StartupIntegrityLease VerifyAndHold(StartupIntegrityPolicy policy, string reviewedRoot,
+        string group, CancellationToken cancellation = default)
+    {
+        ArgumentNullException.ThrowIfNull(policy);
+        if (!Path.IsPathFullyQualified(reviewedRoot)) {
+            throw new IOException("integrity_root");
+        }
+        var root = Path.GetFullPath(reviewedRoot);
+        List<FileStream> held = [];
+        try {
+            // The record and the metadata stay open from the read on, so the verified bytes are
+            // the bytes that stay in place.
+            var signed = ReadSmall(Hold(held, Path.Combine(root, StartupIntegrityVerifier.FileName)));
+            var metadata = ReadSmall(Hold(held, Path.Combine(root, ReleaseMetadataContract.FileName)));
+            var verified = StartupIntegrityVerifier.Verify(signed, policy, group, metadata);
+            foreach (var file in verified.RequiredFiles) {
+                cancellation.ThrowIfCancellationRequested();
+                var stream = Hold(held, Path.Combine(root, file.Path));
+                // The size is compared first, so a file of the wrong size is refused unhashed.
+                if (stream.Length != file.SizeBytes ||
+                    Convert.ToHexString(SHA256.HashData(stream)).ToLowerInvariant() != file.Sha256) {
+                    throw new InvalidDataException("integrity_file_changed");
+                }
+            }
+            return new StartupIntegrityLease(held);
+        }
+        catch {
+            foreach (var handle in held) handle.Dispose();
+            throw;
+        }
+    }
+
+    /// <summary>
+    /// Clears the list, so a second Dispose does nothing.
+    /// </summary>
+    public void Dispose()
+    {
+        foreach (var handle in handles) handle.Dispose();
+        handles.Clear();
+    }
+
+    /// <summary>
+    /// The handle joins held before anything is read, so a later failure still closes it.
+    /// </summary>
+    private static FileStream Hold(List<FileStream> held, string path)
+    {
+        PackageStager.AssertNoReparseAncestors(path);
+        var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
+        held.Add(stream);
+        return stream;
+    }
+
+    private static byte[] ReadSmall(FileStream stream)
+    {
+        if (stream.Length is < 1 or > 65536) {
+            throw new InvalidDataException("integrity_size");
+        }
+        using var memory = new MemoryStream();
+        stream.CopyTo(memory);
+        return memory.ToArray();
+    }
 }

@@ -13,3 +13,7 @@ public interface ICommonSetupProcessRunner { Task<SetupProcessResult> Run(string
 public interface IFileSetupProcessRunner { Task<SetupProcessResult> Run(string verifiedScript, DesktopHostMode mode, string destination, string? target, CancellationToken cancellation); }
 public interface IReviewedMaintenanceExecutor { Task<MaintenanceResult> Execute(MaintenancePlan plan, CancellationToken cancellation); }
 public interface IReleaseCoverage { Task<ReleaseCoverage> Check(ReleaseManifest release, CancellationToken cancellation); }
+/// <summary>
+/// Allowed is the entitlement answer for one release; ExpiresUtc is when that answer lapses.
+/// </summary>
+public sealed record ReleaseCoverage(bool Allowed, DateTimeOffset ExpiresUtc);

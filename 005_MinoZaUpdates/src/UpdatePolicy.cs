@@ -1,16 +1,12 @@
 using System.Runtime.Versioning;
 
 namespace MinoZa.Updates;
-/// <summary>
-/// Keep GuidedFull at 0, since an unset PackageContent falls back to it.
-/// </summary>
-public enum PackageContentPolicy { GuidedFull = 0, Incremental = 1 }
 public sealed record UpdatePolicy(string Product, string Channel, string Host,
     Version InstalledVersion, long InstalledSequence, int InstalledLicensedRelease,
     Version HelperVersion, int Protocol, Version UpdaterVersion,
     Uri FeedUrl, Uri PackageBase, IReadOnlyDictionary<string, byte[]> PublicKeys)
 {
-    public PackageContentPolicy PackageContent { get; init; }
+    public PackageContentPolicy? PackageContent { get; init; }
     /// <summary>
     /// Stays false unless set.
     /// </summary>

@@ -1,6 +1,6 @@
 using System.Diagnostics;
 using MinoZa.Desktop.Shared;
-using MinoZa.Licensing.Lab.Core;
+using MinoZa.Licensing.Lab;
 namespace MinoZa.Activation;
 sealed partial class ActivationForm : Form
 {

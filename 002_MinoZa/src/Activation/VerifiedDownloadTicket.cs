@@ -2,7 +2,7 @@ using System.Buffers.Binary;
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text.Json;
-using MinoZa.Licensing.Lab.Core;
+using MinoZa.Licensing.Lab;
 
 namespace MinoZa.Activation;
 /// <summary>

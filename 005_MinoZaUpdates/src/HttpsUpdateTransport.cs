@@ -1,0 +1,54 @@
+using System.Net;
+using System.Net.Http;
+using System.Net.Http.Headers;
+
+namespace MinoZa.Updates;
+
+/// <summary>
+/// Opens one HTTPS resource per call and presents the download ticket that its delegate obtains for
+/// that exact URI. Redirects and cookies are off, and only a 200 answer is read, so a refused ticket
+/// ends the download instead of being retried.
+/// </summary>
+public sealed class HttpsUpdateTransport : IUpdateTransport, IDisposable
+{
+    private readonly Func<Uri, CancellationToken, Task<string>> ticket;
+    private readonly HttpClient client;
+
+    public HttpsUpdateTransport(Func<Uri, CancellationToken, Task<string>> ticket) : this(ticket, new SocketsHttpHandler { AllowAutoRedirect = false, UseCookies = false }) { }
+
+    /// <summary>
+    /// The handler is the network seam; the redirect and status checks below do not rely on it.
+    /// </summary>
+    internal HttpsUpdateTransport(Func<Uri, CancellationToken, Task<string>> ticket, HttpMessageHandler handler)
+    {
+        this.ticket = ticket ?? throw new ArgumentNullException(nameof(ticket));
+        // The timeout covers the request up to the response headers; callers bound the body.
+        client = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(30) };
+    }
+
+    public async Task<Stream> Open(Uri uri, CancellationToken cancellation)
+    {
+        // Checked before the ticket is asked for, so no ticket is obtained or sent for another
+        // scheme, port, user info, query or fragment.
+        Uri resource = ManifestVerifier.RequireHttps(uri.AbsoluteUri);
+        // A refused ticket throws from the delegate, and nothing is requested.
+        string presented = await ticket(resource, cancellation);
+        if (string.IsNullOrWhiteSpace(presented)) throw new InvalidDataException("download_ticket");
+        using var request = new HttpRequestMessage(HttpMethod.Get, resource);
+        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", presented);
+        HttpResponseMessage response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellation);
+        try
+        {
+            // With redirects off a 3xx arrives here unread; a response for any other URI is refused
+            // as well. 401 and 403 are the server refusing the ticket.
+            if ((int)response.StatusCode is >= 300 and < 400 || response.RequestMessage?.RequestUri != resource) throw new InvalidDataException("download_redirect");
+            if (response.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden) throw new InvalidDataException("download_ticket_refused");
+            if (response.StatusCode != HttpStatusCode.OK) throw new HttpRequestException("download_status", null, response.StatusCode);
+            // Disposing the returned stream releases the response.
+            return await response.Content.ReadAsStreamAsync(cancellation);
+        }
+        catch { response.Dispose(); throw; }
+    }
+
+    public void Dispose() => client.Dispose();
+}
