@@ -90,7 +90,7 @@ public sealed class DesktopMaintenanceFlow(MaintenanceSettings? settings, IRevie
 
     public async Task<MaintenanceResult> Run(DesktopHostMode mode, CancellationToken cancellation = default)
     {
-        if (mode is not (DesktopHostMode.Update or DesktopHostMode.Recover or DesktopHostMode.CheckUpdates or DesktopHostMode.SnoozeUpdates))
+        if (mode is not (DesktopHostMode.Update or DesktopHostMode.Recover or DesktopHostMode.CheckUpdates or DesktopHostMode.SnoozeUpdates or DesktopHostMode.Uninstall or DesktopHostMode.Repair))
             throw new InvalidDataException("maintenance_mode");
         cancellation.ThrowIfCancellationRequested();
         if (!Prepared) throw new InvalidDataException("verified_handoff_required");
@@ -108,11 +108,11 @@ public sealed class DesktopMaintenanceFlow(MaintenanceSettings? settings, IRevie
             var plan = initialRecovery ?? new MaintenancePlan(mode, settings!.Installation.Target, settings.AutoLoadEnabled, settings.Installation.ManifestSha256);
             var result = await executor!.Execute(plan, cancellation);
             // The executor's result must report exactly one of Completed or HandoffReady. A
-            // handoff is accepted only for Update, CheckUpdates and SnoozeUpdates. Mode and target
+            // handoff is accepted for every mode but Recover. Mode and target
             // must match the plan. Update must report the planned auto-load flag, and Recover must
             // report none.
             if ((!result.Completed && !result.HandoffReady) || (result.Completed && result.HandoffReady)
-                || (result.HandoffReady && mode is not DesktopHostMode.Update and not DesktopHostMode.CheckUpdates and not DesktopHostMode.SnoozeUpdates)
+                || (result.HandoffReady && mode == DesktopHostMode.Recover)
                 || result.Mode != mode || result.Target != plan.Target || (mode == DesktopHostMode.Update && result.AutoLoadEnabled != plan.AutoLoadEnabled)
                 || (mode == DesktopHostMode.Recover && result.AutoLoadEnabled.HasValue))
                 throw new InvalidDataException("maintenance_result");
