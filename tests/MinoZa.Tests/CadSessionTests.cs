@@ -152,7 +152,8 @@ public sealed class CadSessionTests : IDisposable
         foreach (var args in new string[][] { [], ["a", "b"], ["--broker"], ["--broker", "7"], ["--broker", "pipe", "x"], ["--broker", "0", "x"], ["--broker", "-7", "x"], ["--broker", "7", "a", "b"] })
             Assert.Equal(2, await MinoZa.CadSession.Program.Main(args));
         var request = BrokerStartup.Parse(["7", "--signed", "p"]);
-        Assert.Equal((["--signed", "p"], "7"), (request.Arguments, request.Readiness.Handle));
+        Assert.Equal(["--signed", "p"], request.Arguments);
+        Assert.Equal("7", request.Readiness.Handle);
     }
 
     [Fact]
