@@ -21,7 +21,7 @@ internal sealed record Enrollment(int Schema, string Product, string Environment
 internal sealed class ActivationService
 {
     internal const int Release = 60;
-    internal const string Endpoint = "https://duct-licensing-production.example";
+    internal const string Endpoint = "https://duct-licensing-production.vendor.example";
     /// <summary>
     /// Reading ignores case and writing uses camelCase. The same options serve the configuration
     /// file and the service request and response.

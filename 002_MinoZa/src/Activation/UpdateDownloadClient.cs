@@ -15,7 +15,7 @@ public static class UpdateDownloadClient{public static Task<VerifiedDownloadTick
 /// <summary>
 /// Accepts only the default HTTPS port on the one host, with no user info, query or fragment.
 /// </summary>
-internal static void ValidateUri(Uri uri){if(!uri.IsAbsoluteUri||uri.Scheme!="https"||uri.Host!="updates.minoza.example"||!uri.IsDefaultPort||uri.UserInfo.Length!=0||uri.Query.Length!=0||uri.Fragment.Length!=0||!Regex.IsMatch(uri.AbsolutePath,@"^/releases/[0-9]{1,5}(?:\.[0-9]{1,5}){2,3}/(?:[A-Za-z0-9][A-Za-z0-9._-]*\.zip|signed\.json)$"))throw new InvalidDataException("download_resource");}
+internal static void ValidateUri(Uri uri){if(!uri.IsAbsoluteUri||uri.Scheme!="https"||uri.Host!="dist.vendor.example"||!uri.IsDefaultPort||uri.UserInfo.Length!=0||uri.Query.Length!=0||uri.Fragment.Length!=0||!Regex.IsMatch(uri.AbsolutePath,@"^/releases/[0-9]{1,5}(?:\.[0-9]{1,5}){2,3}/(?:[A-Za-z0-9][A-Za-z0-9._-]*\.zip|signed\.json)$"))throw new InvalidDataException("download_resource");}
 /// <summary>
 /// The signature covers a fixed prefix line followed by the payload, so it cannot be reused in
 /// another context. It must be 64 bytes in r||s form, and the key must be exactly one P-256 key

@@ -9,7 +9,7 @@ public static class UpdateLicenseCoverage
     public static async Task<VerifiedUpdateLicense?> ReadAsync(string installedRoot, int requestedRelease, CancellationToken cancellation = default)
     {
         cancellation.ThrowIfCancellationRequested();
-        string root = Path.GetFullPath(installedRoot), publicPath = Path.Combine(root, "duct-materialize-activation.json");
+        string root = Path.GetFullPath(installedRoot), publicPath = Path.Combine(root, "test-package.json");
         if (!File.Exists(publicPath)) return null;
         // These snapshots are taken before any file is read, so the check after the online
         // verification can compare against the state the proof was read from.
@@ -24,19 +24,16 @@ public static class UpdateLicenseCoverage
         DeviceState? cached;
         try
         {
-            byte[] licenseBytes = File.ReadAllBytes(Path.Combine(root, "minoza.lease")), ticket = SealedProtection.FileUnprotect(File.ReadAllBytes(Path.Combine(root, "device-ticket.sealed")));
-            cached = ActivationClient.VerifyProductionLease(licenseBytes, ticket, config, trust);
+            cached = StateStore.Load(Path.Combine(root, "Data", "device.dat"), config.PackageId);
         }
         catch (Exception exception) when (exception is FileNotFoundException or DirectoryNotFoundException or InvalidDataException or UnauthorizedAccessException) { return null; }
         if (cached is null) return null;
-        using DeviceIdentity identity = DeviceIdentity.Open(root, DeviceTransport.NamedPipe);
+        using DeviceIdentity identity = DeviceIdentity.Open(cached, config.PackageId);
         // The cached device is replaced with the identity read now, so verification uses this
         // machine.
-        DeviceState state = cached.Value with { Device = identity.Current() };
-        using HttpClient http = new() { Timeout = TimeSpan.FromSeconds(12), MaxResponseContentBufferSize = 1024 * 512 };
-        http.DefaultRequestHeaders.TryAddWithoutValidation("accept-language", "en");
-        http.DefaultRequestHeaders.TryAddWithoutValidation("user-agent", "minoza-duct-activation/1.2");
-        VerifiedUpdateLicense? verified = await Verify(config, state, trust, new HttpLeaseTransport(http), cancellation: cancellation);
+        DeviceState state = cached with { Device = identity.Device };
+        using DeviceTransport transport = new(config.Endpoint, identity);
+        VerifiedUpdateLicense? verified = await Verify(config, state, trust, transport, cancellation: cancellation);
         if (verified is null) return null;
         FileStability.Verify(installedDatabase, installedReceipt, installedPublicPath);
         return verified;
@@ -59,7 +56,7 @@ public static class UpdateLicenseCoverage
     {
         // Any scope mismatch throws, and the trust endpoint must equal the configured one.
         if (config.Release != 60 || config.Environment != "production"
-            || config.Endpoint != "https://minoza-duct-licensing-production.licensing.example"
+            || config.Endpoint != ActivationService.Endpoint
             || !Protocol.IsToken(config.PackageId)
             || trust.Environment != "production" || trust.Endpoint != config.Endpoint)
             throw new InvalidDataException("coverage_scope");

@@ -72,7 +72,7 @@ internal sealed class DeviceTransport : ILeaseTransport, IDisposable
     {
         // Accepts only an absolute https URL on the update host at the default port, with no user
         // info, query or fragment, and already in canonical form.
-        if (!Uri.TryCreate(resourceUrl, UriKind.Absolute, out var uri) || uri.Scheme != Uri.UriSchemeHttps || uri.Host != "updates.vendor.example" || !uri.IsDefaultPort || uri.UserInfo.Length != 0 || uri.Query.Length != 0 || uri.Fragment.Length != 0 || uri.AbsoluteUri != resourceUrl) throw new InvalidDataException("download_resource");
+        if (!Uri.TryCreate(resourceUrl, UriKind.Absolute, out var uri) || uri.Scheme != Uri.UriSchemeHttps || uri.Host != "dist.vendor.example" || !uri.IsDefaultPort || uri.UserInfo.Length != 0 || uri.Query.Length != 0 || uri.Fragment.Length != 0 || uri.AbsoluteUri != resourceUrl) throw new InvalidDataException("download_resource");
         return SendCore("updates", request, resourceUrl, cancellation);
     }
 

@@ -60,6 +60,23 @@ internal sealed class UiLanguagePreferences(string directory)
         }
     }
 
+    /// <summary>
+    /// The language that Save stored, else the Windows default for <paramref name="language"/>
+    /// (null: the current UI culture). A missing, linked, oversized or malformed file, or one with
+    /// another schema or language, counts as no saved choice.
+    /// </summary>
+    public string Resolve(string? language = null)
+    {
+        try
+        {
+            CheckPath(FilePath);
+            if (new FileInfo(FilePath) is { Exists: true, Length: <= 4096 }
+                && JsonSerializer.Deserialize<Preference>(File.ReadAllBytes(FilePath), Json) is { Schema: 1, Language: "en" or "el" } saved) return saved.Language;
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException) { }
+        return UiLanguage.WindowsDefault(language);
+    }
+
     private static void CheckPath(string path)
     {
         // Walks from the path up to its root; any existing part that is a reparse point stops the
