@@ -156,7 +156,7 @@ static class Program {
                 using var transport = Transport();
                 var delivery = new ProductDelivery(runtime, session, transport);
                 var configuration = DeliveryProgress.RunMedia(language, (select, selectCatalog, choose, token) =>
-                    ProductConfiguration.Prepare(session, (target, ct) => delivery.Open(Environment.ProcessPath!, target, DesktopHostMode.Configure, select, ct, selectCatalog, choose), token: token));
+                    ProductConfiguration.Prepare(session, (target, ct) => delivery.Open(Environment.ProcessPath!, target, DesktopHostMode.Configure, select, ct, selectCatalog, choose), cancellation: token));
                 using var form = new ConfigurationForm(language, configuration);
                 Application.Run(form);
                 return 0;
@@ -173,7 +173,7 @@ static class Program {
                     if (configure) {
                         var configured = await DeliveryProgress.RunMedia(language,
                             (select, selectCatalog, choose, token) => ProductConfiguration.Prepare(session,
-                                (selected, ct) => delivery.Open(Environment.ProcessPath!, selected, DesktopHostMode.Configure, select, ct, selectCatalog, choose), token: token)).Apply(target, enabled);
+                                (selected, ct) => delivery.Open(Environment.ProcessPath!, selected, DesktopHostMode.Configure, select, ct, selectCatalog, choose), cancellation: token)).Apply(target, enabled);
                         return configured;
                     }
                     var archive = DeliveryProgress.Run(language, (select, token) => delivery.Open(Environment.ProcessPath!, target, DesktopHostMode.Install, select, token));

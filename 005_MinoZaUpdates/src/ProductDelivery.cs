@@ -32,7 +32,7 @@ public sealed class ProductDelivery
         // compatible.
         ReleaseManifest Verify(byte[] bytes) { var m = verifier.Verify(bytes, DateTimeOffset.UtcNow); if (m.Version != runtime.Profile.Version || m.LicensedRelease != runtime.Profile.LicensedRelease || !verifier.Compatible(m)) throw new InvalidDataException("product_delivery_catalog"); return m; }
         var original = Verify(signed);
-        var archive = await DownloadOriginal(original, cancellation);
+        var archive = (chooseArchive?.Invoke() ?? OriginalArchiveAction.Download) switch { OriginalArchiveAction.Download => await DownloadOriginal(original, cancellation), OriginalArchiveAction.SelectFile => selectArchive(), _ => throw new OperationCanceledException() };
         return await session.OpenArchive(signed, archive, target, mode, cancellation);
     }
 

@@ -18,7 +18,7 @@ sealed class InstalledActionsForm : Form
             (DesktopHostMode.Activate, el ? "Ενεργοποίηση και άνοιγμα του MinoZa" : "Activate and open MinoZa"),
             (DesktopHostMode.Updates, el ? "Ενημερώσεις και σημειώσεις έκδοσης" : "Updates and release notes"),
             (DesktopHostMode.Configure, el ? "Ρυθμίσεις CAD" : "CAD settings"),
-            (DesktopHostMode.Recover, el ? "Συνέχιση διακοπτόμενης εγκατάστασης ή ενημέρωσης" : "Resume an interrupted installation or update"),
+            (DesktopHostMode.Recover, el ? "Συνέχιση εγκατάστασης ή ενημέρωσης που διακόπηκε" : "Resume an interrupted installation or update"),
             (DesktopHostMode.Repair, el ? "Επιδιόρθωση της εγκατάστασης" : "Repair the installation"),
             (DesktopHostMode.Uninstall, el ? "Απεγκατάσταση του MinoZa" : "Uninstall MinoZa"),
             (DesktopHostMode.Cleanup, el ? "Απελευθέρωση χώρου" : "Free disk space")

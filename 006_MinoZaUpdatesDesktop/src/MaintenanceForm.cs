@@ -28,7 +28,7 @@ sealed class MaintenanceForm : Form
         bool el = language == "el";
         var (title, verb, prompt) = mode switch
         {
-            DesktopHostMode.Recover => (el ? "Επαναφορά" : "Recovery", el ? "Επαναφορά" : "Recover", el ? "Η διακοπτόμενη εργασία θα ολοκληρωθεί ή θα αναιρεθεί." : "The interrupted job will be completed or rolled back."),
+            DesktopHostMode.Recover => (el ? "Επαναφορά" : "Recovery", el ? "Επαναφορά" : "Recover", el ? "Η εργασία που διακόπηκε θα ολοκληρωθεί ή θα αναιρεθεί." : "The interrupted job will be completed or rolled back."),
             DesktopHostMode.Uninstall => (el ? "Απεγκατάσταση" : "Uninstall", el ? "Απεγκατάσταση" : "Uninstall", el ? "Το MinoZa θα αφαιρεθεί. Τα σχέδια και τα προσωπικά σου δεδομένα διατηρούνται." : "MinoZa will be removed. Your drawings and personal data are kept."),
             DesktopHostMode.Repair => (el ? "Επιδιόρθωση" : "Repair", el ? "Επιδιόρθωση" : "Repair", el ? "Τα αρχεία του MinoZa θα αποκατασταθούν από το αρχικό πακέτο. Τα προσωπικά σου δεδομένα διατηρούνται." : "The MinoZa files will be restored from the original package. Your personal data is kept."),
             _ => (el ? "Ενημέρωση" : "Update", el ? "Εγκατάσταση ενημέρωσης" : "Install update", el ? "Η ενημέρωση θα εγκατασταθεί." : "The update will be installed.")
@@ -71,7 +71,7 @@ sealed class MaintenanceForm : Form
         action.Visible = false;
         status.Text = mode switch
         {
-            DesktopHostMode.Recover => el ? "Η εγκατάσταση επανήλθε." : "The installation was recovered.",
+            DesktopHostMode.Recover => el ? "Η εγκατάσταση αποκαταστάθηκε." : "The installation was recovered.",
             DesktopHostMode.Uninstall => el ? "Το MinoZa αφαιρέθηκε. Τα σχέδια και τα προσωπικά σου δεδομένα διατηρήθηκαν." : "MinoZa was removed. Your drawings and personal data were kept.",
             DesktopHostMode.Repair => el ? "Η εγκατάσταση επιδιορθώθηκε. Τα προσωπικά σου δεδομένα διατηρήθηκαν." : "The installation was repaired. Your personal data was kept.",
             _ => el ? "Η ενημέρωση εγκαταστάθηκε." : "The update is installed."
