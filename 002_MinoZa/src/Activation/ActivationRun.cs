@@ -32,8 +32,6 @@ sealed partial class ActivationForm
             if (setup || configure)
             {
                 outcome = InstallOutcome.Parse(await (reviewedSetup ?? RunSetup)(target, enabled, configure));
-                // A result for another target or another kind of run is not this run's result.
-                if (outcome.Target != target || outcome.ConfigureOnly != configure) throw new InvalidDataException("installation_result");
             }
             if (!configure)
             {
