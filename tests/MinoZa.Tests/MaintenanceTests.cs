@@ -6,9 +6,9 @@ namespace MinoZa.Tests;
 /// <summary>The maintenance jobs on an installation laid through OpenArchive and Install, with the vendor's scripts played at the runner seams.</summary>
 public sealed class MaintenanceTests
 {
-    static async Task<(ProductSetupSession Session, ScriptRunner Runner)> Installed(UpdatePackageFixture fixture)
+    static async Task<(ProductSetupSession Session, ScriptRunner Runner)> Installed(UpdatePackageFixture fixture, string archive = "package.zip")
     {
-        var (zip, catalog) = fixture.Build();
+        var (zip, catalog) = fixture.Build(archive);
         var session = new ProductSetupSession(fixture.Runtime, Path.Combine(fixture.Root, "Production"), Path.Combine(fixture.Root, "Updates"), Path.Combine(fixture.Root, "AutoloadState"));
         var runner = new ScriptRunner(session.Installation, session.Choice);
         await session.Install(await session.OpenArchive(catalog, zip, Target, DesktopHostMode.Install), Target, true, runner, _ => long.MaxValue);
@@ -101,7 +101,7 @@ public sealed class MaintenanceTests
         Assert.Equal(new MaintenanceResult(DesktopHostMode.Uninstall, Target, false, true, "removed", "disabled"), await ProductUninstall.ExternalExecutor(selection, runner).Execute(plan, default));
         Assert.Empty(Directory.EnumerateFiles(session.Installation));
         // A removal that stopped after the receipt went is proven from its marker, which also names the target, and resumed.
-        (session, runner) = await Installed(fixture); string receipt = Path.Combine(session.Installation, "MLDD-INSTALL.json");
+        (session, runner) = await Installed(fixture, "again.zip"); string receipt = Path.Combine(session.Installation, "MLDD-INSTALL.json");
         File.WriteAllBytes(Path.Combine(session.Installation, ProductUninstall.Marker), UpdateWire.Write(new { schema = 1, product = Product, manifestSHA256 = Manifest(fixture), target = Target, state = "removing", receiptSHA256 = Digest(File.ReadAllBytes(receipt)) }));
         File.Delete(receipt); File.Delete(Path.Combine(session.Installation, "MinoZa.vlx"));
         selection = await ProductUninstall.Prepare(session);
@@ -161,7 +161,7 @@ public sealed class MaintenanceTests
     public async Task CleanupRemovesOnlyApprovedUnchangedStagesBackupsAndPackages()
     {
         using var fixture = new UpdatePackageFixture();
-        var (session, _) = await Installed(fixture); var (zip, catalog) = fixture.Build();
+        var (session, _) = await Installed(fixture); var (zip, catalog) = fixture.Build("again.zip");
         // Three stages of the one release: the newest stays whatever its age, the older two are offered.
         var stages = new List<string> { Directory.EnumerateDirectories(session.Staging).Single() };
         for (int i = 0; i < 2; i++) stages.Add((await session.OpenArchive(catalog, zip, Target, DesktopHostMode.Install)).Directory);
