@@ -61,9 +61,10 @@ public sealed class MaintenanceTests
         Assert.Equal("configuration_result", (await Assert.ThrowsAsync<InvalidDataException>(() => configuration.Apply(Target, false))).Message);
         Assert.True(configuration.AutoLoadEnabled);
         // An unfinished attempt unsettles the choice; its intent is taken up, but two that disagree, or one of an unknown kind or state, stop configuration.
-        Journal(session.Choice, "applying", "AutoCADLTBundle", false);
-        Assert.False((await ProductConfiguration.Prepare(session, runner: runner)).AutoLoadEnabled);
-        Journal(session.Choice, "recovery-required", "AutoCADLTUserStartup", true);
+        // (The refused run left the recorded choice off; the attempt's intent is on.)
+        Journal(session.Choice, "applying", "AutoCADLTBundle", true);
+        Assert.True((await ProductConfiguration.Prepare(session, runner: runner)).AutoLoadEnabled);
+        Journal(session.Choice, "recovery-required", "AutoCADLTUserStartup", false);
         Assert.Equal("configuration_intent_ambiguous", (await Assert.ThrowsAsync<InvalidDataException>(() => ProductConfiguration.Prepare(session, runner: runner))).Message);
         foreach (var directory in Directory.EnumerateDirectories(session.Choice)) Directory.Delete(directory, true);
         Journal(session.Choice, "applying", "OtherStartup", false);
