@@ -85,7 +85,10 @@ public sealed class MaintenanceTests
         foreach (var foreign in new[] { plan with { Target = "GstarCAD" }, plan with { ReviewedInstalledManifestSha256 = new string('0', 64) } })
             Assert.Equal("repair_plan", (await Assert.ThrowsAsync<InvalidDataException>(() => repair.Execute(foreign, default))).Message);
         Assert.DoesNotContain(runner.Runs, run => run.Mode == DesktopHostMode.Repair);
-        Assert.Equal(new MaintenanceResult(DesktopHostMode.Repair, Target, null, true, "repaired", "preserved"), await repair.Execute(plan, default));
+        // The window runs the job through the flow that the host builds; without a verified package it cannot run.
+        Assert.Equal("verified_handoff_required", (await Assert.ThrowsAsync<InvalidDataException>(() => new DesktopMaintenanceFlow(null, null).Run(DesktopHostMode.Repair))).Message);
+        var flow = new DesktopMaintenanceFlow(MaintenanceSettings.FromInstallation(selection.State.Installed, false), repair);
+        Assert.Equal(new MaintenanceResult(DesktopHostMode.Repair, Target, null, true, "repaired", "preserved"), await flow.Run(DesktopHostMode.Repair));
         Assert.Equal(fixture.Payload["CalraVo.exe"], File.ReadAllBytes(helper));
         // A report that does not confirm the personal data was kept is refused, even with the files restored.
         runner.PersonalDataPreserved = false;
@@ -99,7 +102,9 @@ public sealed class MaintenanceTests
         var (session, runner) = await Installed(fixture);
         var selection = await ProductUninstall.Prepare(session);
         var plan = new MaintenancePlan(DesktopHostMode.Uninstall, Target, false, selection.Package.ManifestSha256);
-        Assert.Equal(new MaintenanceResult(DesktopHostMode.Uninstall, Target, false, true, "removed", "disabled"), await ProductUninstall.ExternalExecutor(selection, runner).Execute(plan, default));
+        var flow = new DesktopMaintenanceFlow(MaintenanceSettings.FromInstallation(selection.State.Installed, false), ProductUninstall.ExternalExecutor(selection, runner));
+        Assert.Equal("maintenance_mode", (await Assert.ThrowsAsync<InvalidDataException>(() => flow.Run(DesktopHostMode.Configure))).Message);
+        Assert.Equal(new MaintenanceResult(DesktopHostMode.Uninstall, Target, false, true, "removed", "disabled"), await flow.Run(DesktopHostMode.Uninstall));
         Assert.Empty(Directory.EnumerateFiles(session.Installation));
         // A removal that stopped after the receipt went is proven from its marker, which also names the target, and resumed.
         (session, runner) = await Installed(fixture, "again.zip"); string receipt = Path.Combine(session.Installation, "MLDD-INSTALL.json");
