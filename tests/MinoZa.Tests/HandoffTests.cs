@@ -4,47 +4,52 @@ namespace MinoZa.Tests;
 
 public sealed class HandoffTests
 {
-    sealed class Coverage(bool allowed) : IReleaseCoverage
+    sealed class Coverage : IReleaseCoverage
     {
-        public int Asked;
-        public Task<ReleaseCoverage> Check(ReleaseManifest release, CancellationToken cancellation) { Asked++; return Task.FromResult(new ReleaseCoverage(allowed, DateTimeOffset.UtcNow.AddDays(1))); }
+        public bool Allowed; public int Asked;
+        public Task<ReleaseCoverage> Check(ReleaseManifest release, CancellationToken cancellation) { Asked++; return Task.FromResult(new ReleaseCoverage(Allowed, DateTimeOffset.UtcNow.AddDays(1))); }
     }
 
-    /// <summary>An installed product with its retained catalog and package and its auto-load choice, as setup leaves them.</summary>
-    static ProductSetupSession Installed(UpdatePackageFixture fixture)
+    /// <summary>The fixture's release installed through OpenArchive and Install, with the setup script played by ScriptRunner.</summary>
+    static async Task<ProductSetupSession> Installed(UpdatePackageFixture fixture)
     {
-        var installation = fixture.Install(); var (zip, catalog) = fixture.Build();
-        string cache = Path.Combine(fixture.Root, "Updates"), choice = Path.Combine(fixture.Root, "AutoloadState");
-        Directory.CreateDirectory(cache); Directory.CreateDirectory(choice);
-        File.Copy(zip, Path.Combine(cache, "package-" + ManifestVerifier.Digest(File.ReadAllBytes(zip)) + ".zip"));
-        File.WriteAllBytes(Path.Combine(cache, "release-" + ManifestVerifier.Digest(catalog) + ".json"), catalog);
-        File.WriteAllBytes(Path.Combine(choice, InstalledStateProvider.ChoiceFile), UpdateWire.Write(new { schema = 1, product = UpdatePackageFixture.Product, target = UpdatePackageFixture.Target, enabled = true }));
-        return new ProductSetupSession(fixture.Runtime, installation, cache, choice);
+        var (zip, catalog) = fixture.Build(); var session = new ProductSetupSession(fixture.Runtime, Path.Combine(fixture.Root, "Production"), Path.Combine(fixture.Root, "Updates"), Path.Combine(fixture.Root, "AutoloadState"));
+        await session.Install(await session.OpenArchive(catalog, zip, UpdatePackageFixture.Target, DesktopHostMode.Install), UpdatePackageFixture.Target, true, new ScriptRunner(session.Installation, session.Choice), _ => long.MaxValue);
+        return session;
     }
 
     [Fact]
-    public async Task PrepareHandsOffNothingThatIsNotNewerAndCovered()
+    public async Task PrepareSelectsOnlyANewerDownloadedCoveredUpdate()
     {
-        using var fixture = new UpdatePackageFixture();
-        var session = Installed(fixture); var coverage = new Coverage(false);
-        // The installed release itself as the head is not newer, so coverage is not even asked.
-        File.Copy(Directory.EnumerateFiles(session.Cache, "release-*.json").Single(), session.StatePath);
+        using var fixture = new UpdatePackageFixture(); using var later = fixture.Later("2.5.0", "r-2.5.0", 6);
+        var session = await Installed(fixture); var coverage = new Coverage(); var (zip, newer) = later.Build();
+        // The installed release itself as the head is not newer, and a newer one not yet downloaded is not staged.
         Assert.Null(await ProductUpdateHandoff.Prepare(session, coverage));
-        Assert.Equal(0, coverage.Asked);
-        // A newer, downloaded release whose coverage is refused is not handed off either.
-        byte[] package = [3]; var newer = fixture.Catalog("2.5.0", 6, "r-2.5.0", package);
-        File.WriteAllBytes(Path.Combine(session.Cache, "package-" + ManifestVerifier.Digest(package) + ".zip"), package);
         File.WriteAllBytes(Path.Combine(session.Cache, "release-" + ManifestVerifier.Digest(newer) + ".json"), newer);
         File.WriteAllBytes(session.StatePath, newer);
         Assert.Null(await ProductUpdateHandoff.Prepare(session, coverage));
-        Assert.Equal(1, coverage.Asked);
+        Assert.Equal(0, coverage.Asked);
+        // Downloaded but not covered is nothing to hand off either; covered, it is staged as a verified Update package.
+        File.Copy(zip, Path.Combine(session.Cache, "package-" + ManifestVerifier.Digest(File.ReadAllBytes(zip)) + ".zip"));
+        Assert.Null(await ProductUpdateHandoff.Prepare(session, coverage));
+        coverage.Allowed = true;
+        var selection = await ProductUpdateHandoff.Prepare(session, coverage);
+        Assert.NotNull(selection);
+        Assert.Equal((DesktopHostMode.Update, "2.5.0", "2.4.0", true, 2), (selection.Package.Mode, selection.Package.Metadata.Version, selection.State.Installed.Metadata.Version, selection.State.AutoLoadEnabled, coverage.Asked));
+        Assert.Equal(Path.Combine(session.Staging, selection.StageName), selection.Package.Directory);
+        Assert.Equal(newer, File.ReadAllBytes(Path.Combine(session.Cache, selection.CatalogName)));
+        // The parent refuses a plan for another target, and starts no copy when it is not the installed host.
+        var parent = ProductUpdateHandoff.ParentExecutor(selection, "el");
+        foreach (var (target, code) in new[] { ("GstarCAD", "handoff_plan"), (UpdatePackageFixture.Target, "handoff_parent") })
+            Assert.Equal(code, (await Assert.ThrowsAsync<InvalidDataException>(() => parent.Execute(new(DesktopHostMode.Update, target, true, selection.State.Installed.ManifestSha256), default))).Message);
+        Assert.False(Directory.Exists(selection.Package.Directory + ".handoff"));
     }
 
     [Fact]
     public async Task AcceptBindsRequestReadyAndDecision()
     {
         using var fixture = new UpdatePackageFixture();
-        var session = Installed(fixture);
+        var session = await Installed(fixture);
         var selection = await ProductUninstall.Prepare(session);
         string stage = selection.Package.Directory, channel = stage + ".handoff", ready = Path.Combine(channel, "ready.json"), decision = Path.Combine(channel, "decision.json");
         Directory.CreateDirectory(channel);

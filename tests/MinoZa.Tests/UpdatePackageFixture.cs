@@ -16,6 +16,12 @@ internal sealed class UpdatePackageFixture : IDisposable
     public const int Release = 7, Protocol = 3;
     public readonly string Root = Directory.CreateTempSubdirectory("mldd-test-").FullName;
     public readonly ECDsa Key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+    /// <summary>The release this fixture builds: Version, ReleaseId and catalog sequence 5 unless Later made it.</summary>
+    readonly string version = Version, releaseId = ReleaseId; readonly long sequence = 5, initialSequence = 1;
+    public UpdatePackageFixture() { }
+    UpdatePackageFixture(ECDsa key, string version, string releaseId, long sequence) { Key.Dispose(); Key = ECDsa.Create(key.ExportParameters(true)); (this.version, this.releaseId, this.sequence, initialSequence) = (version, releaseId, sequence, sequence); }
+    /// <summary>A later release signed with the same key, whose InitialSequence is its catalog sequence.</summary>
+    public UpdatePackageFixture Later(string version, string releaseId, long sequence) => new(Key, version, releaseId, sequence);
     public readonly DateTimeOffset Published = new(DateTimeOffset.UtcNow.AddDays(-1).Ticks / TimeSpan.TicksPerSecond * TimeSpan.TicksPerSecond, TimeSpan.Zero);
     /// <summary>Payload files by installed name; MLDD-RELEASE.json and MLDD-INTEGRITY.json are added by Build.</summary>
     public readonly Dictionary<string, byte[]> Payload = new(StringComparer.Ordinal)
@@ -23,12 +29,12 @@ internal sealed class UpdatePackageFixture : IDisposable
         ["MinoZa.vlx"] = Encoding.UTF8.GetBytes("runtime"), ["CalraVo.exe"] = Encoding.UTF8.GetBytes("helper"), ["MinoZaActivation.exe"] = Encoding.UTF8.GetBytes("desktop"),
     };
     static readonly Dictionary<string, string[]> Groups = new() { ["MLDD-RELEASE.json"] = ["bootstrap"], ["MinoZa.vlx"] = ["cad"], ["CalraVo.exe"] = ["helper"], ["MinoZaActivation.exe"] = ["desktop"] };
-    public ProtectedProductRuntime Runtime => new(new ProtectedProductProfile(1, Product, "production", Release, Version, BuildId, "1.2.0", "1.0.0", Protocol, [Host],
+    public ProtectedProductRuntime Runtime => new(new ProtectedProductProfile(1, Product, "production", Release, version, BuildId, "1.2.0", "1.0.0", Protocol, [Host],
         new() { [KeyId] = Convert.ToBase64String(Key.ExportSubjectPublicKeyInfo()) }, [.. Groups.Select(g => new ProtectedFileLayout(g.Key, g.Value))]));
     public UpdatePolicy Policy => Runtime.Authority(Host);
     public UpdatePolicy Installed(string version = Version, long sequence = 5) => StableUpdatePolicy.Create(Host, version, sequence, Release, "1.2.0", Protocol, "1.0.0", new Dictionary<string, byte[]> { [KeyId] = Key.ExportSubjectPublicKeyInfo() });
 
-    public byte[] Metadata => UpdateWire.Write(new ReleaseMetadata(2, Product, "production", Release, Version, ReleaseId, 1, Published, Version, BuildId, new string('a', 40), new string('b', 64), "MinoZa.vlx", "1.2.0", "CalraVo.exe", Protocol, "1.0.0", "MinoZaActivation.exe", [Host]));
+    public byte[] Metadata => UpdateWire.Write(new ReleaseMetadata(2, Product, "production", Release, version, releaseId, initialSequence, Published, version, BuildId, new string('a', 40), new string('b', 64), "MinoZa.vlx", "1.2.0", "CalraVo.exe", Protocol, "1.0.0", "MinoZaActivation.exe", [Host]));
 
     Dictionary<string, byte[]>? files;
     /// <summary>Every payload file, the metadata and the signed integrity record, by installed name; made once, as signatures differ per signing.</summary>
@@ -36,7 +42,7 @@ internal sealed class UpdatePackageFixture : IDisposable
     {
         if (this.files is { } made) return made;
         var files = new Dictionary<string, byte[]>(Payload, StringComparer.Ordinal) { ["MLDD-RELEASE.json"] = Metadata };
-        var declaration = new StartupIntegrityDeclaration(1, Product, "production", Release, ReleaseId, Version, BuildId, Protocol, [Host],
+        var declaration = new StartupIntegrityDeclaration(1, Product, "production", Release, releaseId, version, BuildId, Protocol, [Host],
             [.. files.Select(f => new StartupIntegrityFile(f.Key, f.Value.Length, ManifestVerifier.Digest(f.Value), Groups[f.Key]))]);
         files["MLDD-INTEGRITY.json"] = Sign(StartupIntegrityVerifier.SigningBytes, UpdateWire.Write(declaration));
         return this.files = files;
@@ -61,7 +67,7 @@ internal sealed class UpdatePackageFixture : IDisposable
             Add("Install-Code.ps1", Encoding.UTF8.GetBytes("# common setup"));
             foreach (var file in files) Add("Installer/Payload/" + file.Key, file.Value);
         }
-        return (zip, Catalog(Version, 5, ReleaseId, File.ReadAllBytes(zip)));
+        return (zip, Catalog(version, sequence, releaseId, File.ReadAllBytes(zip)));
     }
 
     /// <summary>A signed catalog for a package of these bytes.</summary>
