@@ -14,16 +14,11 @@ public sealed class HttpsUpdateTransport : IUpdateTransport, IDisposable
     private readonly Func<Uri, CancellationToken, Task<string>> ticket;
     private readonly HttpClient client;
 
-    public HttpsUpdateTransport(Func<Uri, CancellationToken, Task<string>> ticket) : this(ticket, new SocketsHttpHandler { AllowAutoRedirect = false, UseCookies = false }) { }
-
-    /// <summary>
-    /// The handler is the network seam; the redirect and status checks below do not rely on it.
-    /// </summary>
-    internal HttpsUpdateTransport(Func<Uri, CancellationToken, Task<string>> ticket, HttpMessageHandler handler)
+    public HttpsUpdateTransport(Func<Uri, CancellationToken, Task<string>> ticket)
     {
         this.ticket = ticket ?? throw new ArgumentNullException(nameof(ticket));
         // The timeout covers the request up to the response headers; callers bound the body.
-        client = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(30) };
+        client = new HttpClient(new SocketsHttpHandler { AllowAutoRedirect = false, UseCookies = false }) { Timeout = TimeSpan.FromSeconds(30) };
     }
 
     public async Task<Stream> Open(Uri uri, CancellationToken cancellation)

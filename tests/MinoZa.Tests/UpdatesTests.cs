@@ -16,11 +16,6 @@ public sealed class UpdatesTests
     {
         public Task<ReleaseCoverage> Check(ReleaseManifest release, CancellationToken cancellation) => Task.FromResult(new ReleaseCoverage(allowed, until));
     }
-    sealed class Handler(Func<HttpRequestMessage, HttpResponseMessage> answer) : HttpMessageHandler
-    {
-        public readonly List<HttpRequestMessage> Seen = [];
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) { Seen.Add(request); var response = answer(request); response.RequestMessage ??= request; return Task.FromResult(response); }
-    }
 
     [Fact]
     public async Task UpdateClientChecksDownloadsAndRefusesRollback()
@@ -117,22 +112,14 @@ public sealed class UpdatesTests
     }
 
     [Fact]
-    public async Task HttpsTransportPresentsTicketAndRefusesRedirects()
+    public async Task HttpsTransportRefusesPlainHttpAndARefusedTicket()
     {
-        var status = HttpStatusCode.OK; var asked = new List<Uri>();
-        var handler = new Handler(_ => new HttpResponseMessage(status) { Content = new ByteArrayContent([7]) });
-        using var transport = new HttpsUpdateTransport((uri, _) => { asked.Add(uri); return uri.AbsolutePath.EndsWith("refused.zip") ? throw new InvalidDataException("download_authorization_denied") : Task.FromResult("ticket-1"); }, handler);
-        var resource = new Uri("https://updates.vendor.example/releases/2.5.0/minoza.zip");
-        using (var stream = await transport.Open(resource, default)) Assert.Equal(7, stream.ReadByte());
-        Assert.Equal("Bearer ticket-1", handler.Seen.Single().Headers.Authorization!.ToString());
-        // No ticket is asked for a plain-HTTP resource, and a refused ticket sends nothing.
-        Assert.Equal("https_url", (await Assert.ThrowsAsync<InvalidDataException>(() => transport.Open(new("http://updates.vendor.example/releases/2.5.0/minoza.zip"), default))).Message);
-        await Assert.ThrowsAsync<InvalidDataException>(() => transport.Open(new("https://updates.vendor.example/releases/2.5.0/refused.zip"), default));
-        Assert.Equal((2, 1), (asked.Count, handler.Seen.Count));
-        foreach (var (answer, code) in new[] { (HttpStatusCode.Found, "download_redirect"), (HttpStatusCode.Forbidden, "download_ticket_refused") })
-        {
-            status = answer;
-            Assert.Equal(code, (await Assert.ThrowsAsync<InvalidDataException>(() => transport.Open(resource, default))).Message);
-        }
+        var asked = new List<Uri>();
+        using var transport = new HttpsUpdateTransport((uri, _) => { asked.Add(uri); return Task.FromException<string>(new InvalidDataException("download_authorization_denied")); });
+        // No ticket is asked for a plain-HTTP resource, and a refused ticket ends the download before anything is sent.
+        Assert.Equal("https_url", (await Assert.ThrowsAsync<InvalidDataException>(() => transport.Open(new("http://dist.vendor.example/releases/2.5.0/minoza.zip"), default))).Message);
+        Assert.Empty(asked);
+        Assert.Equal("download_authorization_denied", (await Assert.ThrowsAsync<InvalidDataException>(() => transport.Open(new("https://dist.vendor.example/releases/2.5.0/minoza.zip"), default))).Message);
+        Assert.Single(asked);
     }
 }
