@@ -35,8 +35,6 @@ public sealed class ActivationTests
             Assert.Equal("installation_result", Assert.Throws<InvalidDataException>(() => InstallOutcome.Parse(text)).Message);
     }
 
-    static string B64(byte[] bytes) => Protocol.Encode(bytes);
-
     static byte[] Ticket(ECDsa signer, string keyId, LeaseRequest request, Uri uri, long now)
     {
         var payload = JsonSerializer.SerializeToUtf8Bytes(new
@@ -46,7 +44,7 @@ public sealed class ActivationTests
             catalogSHA256 = new string('a', 64), packageSHA256 = new string('b', 64), ticket = new string('c', 64)
         });
         var signature = signer.SignData([.. Encoding.UTF8.GetBytes("MinoZa.UpdateDownload.v1\n"), .. payload], HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
-        return JsonSerializer.SerializeToUtf8Bytes(new { algorithm = "ES256", keyId, payload = B64(payload), signature = B64(signature) });
+        return JsonSerializer.SerializeToUtf8Bytes(new { algorithm = "ES256", keyId, payload = Protocol.Encode(payload), signature = Protocol.Encode(signature) });
     }
 
     [Fact]

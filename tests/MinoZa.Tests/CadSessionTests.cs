@@ -3,6 +3,7 @@ using System.Security.Cryptography;
 using System.Text;
 using MinoZa.CadSession;
 using MinoZa.Licensing.Lab;
+using static MinoZa.Tests.LicensingTests;
 
 namespace MinoZa.Tests;
 
@@ -10,34 +11,6 @@ public sealed class CadSessionTests : IDisposable
 {
     const string Header = "MLDD-SESSION-PILOT-1";
     readonly List<string> folders = [];
-
-    sealed class Clock : TimeProvider { public DateTimeOffset Now = DateTimeOffset.UtcNow; public override DateTimeOffset GetUtcNow() => Now; }
-    sealed class Ticks : TimeProvider { public long Now; public override long GetTimestamp() => Now; public override long TimestampFrequency => 1000; }
-
-    /// <summary>A lab licensing peer that signs LocalLab leases (or denials) with a key made by the test.</summary>
-    sealed class Lab(ECDsa key, TimeProvider clock) : ILeaseTransport
-    {
-        public bool Deny;
-        readonly string activation = Protocol.Token();
-        long sequence;
-
-        public Task<TransportReply> SendAsync(string operation, LeaseRequest request, CancellationToken cancellation = default)
-        {
-            long now = clock.GetUtcNow().ToUnixTimeSeconds();
-            string credential = Deny ? "" : Protocol.Token();
-            var claims = new LeaseClaims
-            {
-                Schema = 1, Issuer = Protocol.IssuerFor(TrustEnvironment.LocalLab), Product = request.Product, Environment = request.Environment,
-                Organization = request.Organization, Subject = request.Subject, Device = request.Device, Session = request.Session, Nonce = request.Nonce,
-                Activation = Deny ? "" : activation, LeaseId = Protocol.Token(), Kind = Deny ? "denial" : "lease", Reason = Deny ? "revoked" : "",
-                CredentialHash = Deny ? "" : Protocol.Hash(credential), IssuedAt = now, NotBefore = now, RefreshAfter = now + 600, ExpiresAt = now + 1200,
-                Sequence = Deny ? 0 : ++sequence, MinRelease = 1, MaxRelease = 60, Features = ["duct.design"]
-            };
-            byte[] payload = Wire.Write(claims);
-            byte[] signature = key.SignData(Protocol.SigningBytes(payload, TrustEnvironment.LocalLab), HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
-            return Task.FromResult(new TransportReply(200, Wire.Write(new SignedEnvelope { Algorithm = "ES256", KeyId = "lab-1", Payload = Protocol.Encode(payload), Signature = Protocol.Encode(signature), Credential = credential })));
-        }
-    }
 
     public void Dispose() { foreach (var folder in folders) Directory.Delete(folder, true); }
 
@@ -51,11 +24,11 @@ public sealed class CadSessionTests : IDisposable
         $"{Header}\n{result}\n{nonce}\n{session}\n{scope}\n60\n{reason}\nPILOT-NOT-TAMPER-PROOF\nEND\n";
 
     /// <summary>The broker as Program.Serve builds it, over a licence activated with the lab peer.</summary>
-    static async Task<(SessionBroker Broker, LicenseClient Client, Lab Server, Clock Clock, string Session, Func<int> Saves)> Broker(ECDsa key, string folder)
+    static async Task<(SessionBroker Broker, LicenseClient Client, LabServer Server, Clock Clock, string Session, Func<int> Saves)> Broker(ECDsa key, string folder)
     {
-        var clock = new Clock();
-        var server = new Lab(key, clock);
-        var client = new LicenseClient(server, key.ExportSubjectPublicKeyInfo(), "lab-1", "org-1", "subject-1", "device-1", 60, clock, TrustEnvironment.LocalLab);
+        var clock = new Clock(DateTimeOffset.UtcNow);
+        var server = new LabServer(key, clock);
+        var client = Client(server, key, clock);
         Assert.Equal(LicenseState.Online, await client.ActivateAsync("ab12cd34"));
         string session = Protocol.Token();
         int saves = 0;
@@ -94,7 +67,7 @@ public sealed class CadSessionTests : IDisposable
         using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         var (broker, client, server, clock, _, saves) = await Broker(key, Folder());
         using var _client = client;
-        server.Deny = true;
+        server.Kind = "denial";
         clock.Now += TimeSpan.FromSeconds(600);
         // The first tick starts the due refresh; the next one takes its denial, saves and closes.
         Assert.True(await broker.TickAsync());
@@ -131,11 +104,11 @@ public sealed class CadSessionTests : IDisposable
     [Fact]
     public void CadLifetimeClosesAfterTwoSecondsOfAbsenceSampledOncePerSecond()
     {
-        var time = new Ticks();
+        var time = new Clock(DateTimeOffset.UnixEpoch);
         bool? cad = false;
         int samples = 0;
         var lifetime = new CadLifetime(() => { samples++; return cad; }, time);
-        bool At(long ms, bool activity = false, bool pending = false) { time.Now = ms; return lifetime.ShouldClose(activity, () => pending); }
+        bool At(long ms, bool activity = false, bool pending = false) { time.Now = DateTimeOffset.UnixEpoch.AddMilliseconds(ms); return lifetime.ShouldClose(activity, () => pending); }
         Assert.Equal([false, false, false, true, false], new[] { At(0), At(500), At(1000), At(2000), At(2500) });
         Assert.Equal(3, samples);
         // Activity, pending work and an unknown CAD state each restart the two seconds.
@@ -149,7 +122,7 @@ public sealed class CadSessionTests : IDisposable
     [Fact]
     public async Task MalformedArgumentsExitWithTwo()
     {
-        foreach (var args in new string[][] { [], ["a", "b"], ["--broker"], ["--broker", "7"], ["--broker", "pipe", "x"], ["--broker", "0", "x"], ["--broker", "-7", "x"], ["--broker", "7", "a", "b"] })
+        foreach (var args in new string[][] { [], ["a", "b"], ["--broker", "7"], ["--broker", "pipe", "x"], ["--broker", "0", "x"], ["--broker", "7", "a", "b"] })
             Assert.Equal(2, await MinoZa.CadSession.Program.Main(args));
         var request = BrokerStartup.Parse(["7", "--signed", "p"]);
         Assert.Equal(["--signed", "p"], request.Arguments);

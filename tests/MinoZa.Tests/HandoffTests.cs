@@ -4,25 +4,11 @@ namespace MinoZa.Tests;
 
 public sealed class HandoffTests
 {
-    sealed class Coverage : IReleaseCoverage
-    {
-        public bool Allowed; public int Asked;
-        public Task<ReleaseCoverage> Check(ReleaseManifest release, CancellationToken cancellation) { Asked++; return Task.FromResult(new ReleaseCoverage(Allowed, DateTimeOffset.UtcNow.AddDays(1))); }
-    }
-
-    /// <summary>The fixture's release installed through OpenArchive and Install, with the setup script played by ScriptRunner.</summary>
-    static async Task<ProductSetupSession> Installed(UpdatePackageFixture fixture)
-    {
-        var (zip, catalog) = fixture.Build(); var session = new ProductSetupSession(fixture.Runtime, Path.Combine(fixture.Root, "Production"), Path.Combine(fixture.Root, "Updates"), Path.Combine(fixture.Root, "AutoloadState"));
-        await session.Install(await session.OpenArchive(catalog, zip, UpdatePackageFixture.Target, DesktopHostMode.Install), UpdatePackageFixture.Target, true, new ScriptRunner(session.Installation, session.Choice), _ => long.MaxValue);
-        return session;
-    }
-
     [Fact]
     public async Task PrepareSelectsOnlyANewerDownloadedCoveredUpdate()
     {
         using var fixture = new UpdatePackageFixture(); using var later = fixture.Later("2.5.0", "r-2.5.0", 6);
-        var session = await Installed(fixture); var coverage = new Coverage(); var (zip, newer) = later.Build();
+        var (session, _) = await fixture.InstalledSession(); var coverage = new Coverage(); var (zip, newer) = later.Build();
         // The installed release itself as the head is not newer, and a newer one not yet downloaded is not staged.
         Assert.Null(await ProductUpdateHandoff.Prepare(session, coverage));
         File.WriteAllBytes(Path.Combine(session.Cache, "release-" + ManifestVerifier.Digest(newer) + ".json"), newer);
@@ -49,7 +35,7 @@ public sealed class HandoffTests
     public async Task AcceptBindsRequestReadyAndDecision()
     {
         using var fixture = new UpdatePackageFixture();
-        var session = await Installed(fixture);
+        var (session, _) = await fixture.InstalledSession();
         var selection = await ProductUninstall.Prepare(session);
         string stage = selection.Package.Directory, channel = stage + ".handoff", ready = Path.Combine(channel, "ready.json"), decision = Path.Combine(channel, "decision.json");
         Directory.CreateDirectory(channel);

@@ -5,14 +5,11 @@ namespace MinoZa.Tests;
 
 public sealed class InstallTests
 {
-    static ProductSetupSession Session(UpdatePackageFixture fixture) =>
-        new(fixture.Runtime, Path.Combine(fixture.Root, "Production"), Path.Combine(fixture.Root, "Updates"), Path.Combine(fixture.Root, "AutoloadState"));
-
     [Fact]
     public async Task InstallsTheOpenedArchiveAndReadsItBack()
     {
         using var fixture = new UpdatePackageFixture();
-        var (zip, catalog) = fixture.Build(); var session = Session(fixture);
+        var (zip, catalog) = fixture.Build(); var session = fixture.Session();
         var package = await session.OpenArchive(catalog, zip, Target, DesktopHostMode.Install);
         var runner = new ScriptRunner(session.Installation, session.Choice);
         Assert.Contains("MLDD_COMBINED_RESULT=", await session.Install(package, Target, true, runner, _ => long.MaxValue));
@@ -31,7 +28,7 @@ public sealed class InstallTests
     public async Task InstallRefusesAChangedStageAndAResultForAnotherTarget()
     {
         using var fixture = new UpdatePackageFixture();
-        var (zip, catalog) = fixture.Build(); var session = Session(fixture);
+        var (zip, catalog) = fixture.Build(); var session = fixture.Session();
         var runner = new ScriptRunner(session.Installation, session.Choice);
         // Only Install and the original-media modes open a delivery.
         Assert.Equal("product_delivery_mode", (await Assert.ThrowsAsync<InvalidDataException>(() => session.OpenArchive(catalog, zip, Target, DesktopHostMode.Update))).Message);

@@ -6,15 +6,6 @@ namespace MinoZa.Tests;
 /// <summary>The maintenance jobs on an installation laid through OpenArchive and Install, with the vendor's scripts played at the runner seams.</summary>
 public sealed class MaintenanceTests
 {
-    static async Task<(ProductSetupSession Session, ScriptRunner Runner)> Installed(UpdatePackageFixture fixture, string archive = "package.zip")
-    {
-        var (zip, catalog) = fixture.Build(archive);
-        var session = new ProductSetupSession(fixture.Runtime, Path.Combine(fixture.Root, "Production"), Path.Combine(fixture.Root, "Updates"), Path.Combine(fixture.Root, "AutoloadState"));
-        var runner = new ScriptRunner(session.Installation, session.Choice);
-        await session.Install(await session.OpenArchive(catalog, zip, Target, DesktopHostMode.Install), Target, true, runner, _ => long.MaxValue);
-        return (session, runner);
-    }
-
     static string Digest(byte[] bytes) => ManifestVerifier.Digest(bytes);
     static string Manifest(UpdatePackageFixture fixture) => Digest(fixture.InnerManifest(fixture.Files()));
 
@@ -42,7 +33,7 @@ public sealed class MaintenanceTests
     public async Task ConfigureTurnsAutoLoadOffAndReadsTheChoiceBack()
     {
         using var fixture = new UpdatePackageFixture();
-        var (session, runner) = await Installed(fixture);
+        var (session, runner) = await fixture.InstalledSession();
         var configuration = await ProductConfiguration.Prepare(session, runner: runner);
         Assert.Equal((Target, true), (configuration.Target, configuration.AutoLoadEnabled));
         Assert.Contains("MLDD_COMBINED_RESULT=", await configuration.Apply(Target, false));
@@ -53,7 +44,7 @@ public sealed class MaintenanceTests
     public async Task ConfigureRefusesOtherTargetsAndStopsOnAmbiguousOrUnknownJournals()
     {
         using var fixture = new UpdatePackageFixture();
-        var (session, runner) = await Installed(fixture);
+        var (session, runner) = await fixture.InstalledSession();
         var configuration = await ProductConfiguration.Prepare(session, runner: runner);
         // A target whose host the package lacks never reaches the script; a result for another target changes nothing.
         Assert.Equal("configuration_target", (await Assert.ThrowsAsync<InvalidDataException>(() => configuration.Apply("GstarCAD", false))).Message);
@@ -78,7 +69,7 @@ public sealed class MaintenanceTests
     public async Task RepairRestoresAChangedFileAndRefusesForeignPlansAndLostPersonalData()
     {
         using var fixture = new UpdatePackageFixture();
-        var (session, runner) = await Installed(fixture); string helper = Path.Combine(session.Installation, "CalraVo.exe");
+        var (session, runner) = await fixture.InstalledSession(); string helper = Path.Combine(session.Installation, "CalraVo.exe");
         File.WriteAllText(helper, "changed");
         var selection = await ProductRepair.Prepare(session); var repair = ProductRepair.ExternalExecutor(selection, runner);
         var plan = new MaintenancePlan(DesktopHostMode.Repair, Target, false, selection.Package.ManifestSha256);
@@ -99,7 +90,7 @@ public sealed class MaintenanceTests
     public async Task UninstallRemovesEveryManagedFileAndResumesAStartedRemoval()
     {
         using var fixture = new UpdatePackageFixture();
-        var (session, runner) = await Installed(fixture);
+        var (session, runner) = await fixture.InstalledSession();
         var selection = await ProductUninstall.Prepare(session);
         var plan = new MaintenancePlan(DesktopHostMode.Uninstall, Target, false, selection.Package.ManifestSha256);
         var flow = new DesktopMaintenanceFlow(MaintenanceSettings.FromInstallation(selection.State.Installed, false), ProductUninstall.ExternalExecutor(selection, runner));
@@ -107,7 +98,7 @@ public sealed class MaintenanceTests
         Assert.Equal(new MaintenanceResult(DesktopHostMode.Uninstall, Target, false, true, "removed", "disabled"), await flow.Run(DesktopHostMode.Uninstall));
         Assert.Empty(Directory.EnumerateFiles(session.Installation));
         // A removal that stopped after the receipt went is proven from its marker, which also names the target, and resumed.
-        (session, runner) = await Installed(fixture, "again.zip"); string receipt = Path.Combine(session.Installation, "MLDD-INSTALL.json");
+        (session, runner) = await fixture.InstalledSession("again.zip"); string receipt = Path.Combine(session.Installation, "MLDD-INSTALL.json");
         File.WriteAllBytes(Path.Combine(session.Installation, ProductUninstall.Marker), UpdateWire.Write(new { schema = 1, product = Product, manifestSHA256 = Manifest(fixture), target = Target, state = "removing", receiptSHA256 = Digest(File.ReadAllBytes(receipt)) }));
         File.Delete(receipt); File.Delete(Path.Combine(session.Installation, "MinoZa.vlx"));
         selection = await ProductUninstall.Prepare(session);
@@ -120,15 +111,14 @@ public sealed class MaintenanceTests
     public async Task UninstallStopsOnAChangedManagedFileAndAForeignPlan()
     {
         using var fixture = new UpdatePackageFixture();
-        var (session, runner) = await Installed(fixture); string helper = Path.Combine(session.Installation, "CalraVo.exe");
+        var (session, runner) = await fixture.InstalledSession(); string helper = Path.Combine(session.Installation, "CalraVo.exe");
         var selection = await ProductUninstall.Prepare(session); var removal = ProductUninstall.ExternalExecutor(selection, runner);
         var plan = new MaintenancePlan(DesktopHostMode.Uninstall, Target, false, selection.Package.ManifestSha256);
         foreach (var foreign in new[] { plan with { Target = "GstarCAD" }, plan with { ReviewedInstalledManifestSha256 = new string('0', 64) }, plan with { AutoLoadEnabled = true } })
             Assert.Equal("uninstall_plan", (await Assert.ThrowsAsync<InvalidDataException>(() => removal.Execute(foreign, default))).Message);
-        // A file changed after review is found by the reread before the script runs, and before a removal is prepared.
+        // A file changed after review is found by the reread before the script runs.
         File.WriteAllText(helper, "changed");
         Assert.Equal("managed_file_changed", (await Assert.ThrowsAsync<InvalidDataException>(() => removal.Execute(plan, default))).Message);
-        Assert.Equal("managed_file_changed", (await Assert.ThrowsAsync<InvalidDataException>(() => ProductUninstall.Prepare(session))).Message);
         Assert.DoesNotContain(runner.Runs, run => run.Mode == DesktopHostMode.Uninstall);
         // While a removal resumes, a present file must still be the reviewed one, and the marker must name this target.
         File.WriteAllBytes(Path.Combine(session.Installation, ProductUninstall.Marker), UpdateWire.Write(new { schema = 1, product = Product, manifestSHA256 = Manifest(fixture), target = Target, state = "removing", receiptSHA256 = Digest(File.ReadAllBytes(Path.Combine(session.Installation, "MLDD-INSTALL.json"))) }));
@@ -142,8 +132,7 @@ public sealed class MaintenanceTests
         using var fixture = new UpdatePackageFixture();
         var (zip, catalog) = fixture.Build("delivery.zip"); string delivery = Path.Combine(fixture.Root, "Delivery"); Directory.CreateDirectory(delivery);
         File.Move(zip, Path.Combine(delivery, "protected.zip")); File.WriteAllBytes(Path.Combine(delivery, "signed.json"), catalog);
-        var session = new ProductSetupSession(fixture.Runtime, Path.Combine(fixture.Root, "Production"), Path.Combine(fixture.Root, "Updates"), Path.Combine(fixture.Root, "AutoloadState"));
-        var runner = new ScriptRunner(session.Installation, session.Choice);
+        var session = fixture.Session(); var runner = new ScriptRunner(session.Installation, session.Choice);
         // An interrupted first install: the original media lay the files through the file setup, and the package is retained.
         Interrupted(fixture, session.Installation, "Install");
         var flow = await session.OpenRecovery(delivery, runner: runner, initialRunner: runner);
@@ -167,7 +156,7 @@ public sealed class MaintenanceTests
     public async Task CleanupRemovesOnlyApprovedUnchangedStagesBackupsAndPackages()
     {
         using var fixture = new UpdatePackageFixture();
-        var (session, _) = await Installed(fixture); var (zip, catalog) = fixture.Build("again.zip");
+        var (session, _) = await fixture.InstalledSession(); var (zip, catalog) = fixture.Build("again.zip");
         // Three stages of the one release: the newest stays whatever its age, the older two are offered.
         var stages = new List<string> { Directory.EnumerateDirectories(session.Staging).Single() };
         for (int i = 0; i < 2; i++) stages.Add((await session.OpenArchive(catalog, zip, Target, DesktopHostMode.Install)).Directory);

@@ -89,8 +89,25 @@ internal sealed class UpdatePackageFixture : IDisposable
         return installation;
     }
 
+    public ProductSetupSession Session() => new(Runtime, Path.Combine(Root, "Production"), Path.Combine(Root, "Updates"), Path.Combine(Root, "AutoloadState"));
+
+    /// <summary>The built package installed through OpenArchive and Install, with the setup script played by ScriptRunner.</summary>
+    public async Task<(ProductSetupSession Session, ScriptRunner Runner)> InstalledSession(string archive = "package.zip")
+    {
+        var (zip, catalog) = Build(archive); var session = Session(); var runner = new ScriptRunner(session.Installation, session.Choice);
+        await session.Install(await session.OpenArchive(catalog, zip, Target, DesktopHostMode.Install), Target, true, runner, _ => long.MaxValue);
+        return (session, runner);
+    }
+
     byte[] Sign(Func<byte[], byte[]> prefix, byte[] payload) => UpdateWire.Write(new SignedManifest("ES256", KeyId, Convert.ToBase64String(payload),
         Convert.ToBase64String(Key.SignData(prefix(payload), HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation))));
 
     public void Dispose() { Key.Dispose(); Directory.Delete(Root, true); }
+}
+
+/// <summary>Release coverage at the IReleaseCoverage seam: allowed or not for 30 days, counting the checks.</summary>
+internal sealed class Coverage(bool allowed = false) : IReleaseCoverage
+{
+    public bool Allowed = allowed; public int Asked;
+    public Task<ReleaseCoverage> Check(ReleaseManifest release, CancellationToken cancellation) { Asked++; return Task.FromResult(new ReleaseCoverage(Allowed, DateTimeOffset.UtcNow.AddDays(30))); }
 }

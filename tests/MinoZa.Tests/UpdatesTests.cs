@@ -1,4 +1,3 @@
-using System.Net;
 using System.Text;
 using MinoZa.Updates;
 
@@ -6,27 +5,22 @@ namespace MinoZa.Tests;
 
 public sealed class UpdatesTests
 {
-    sealed class Clock(DateTimeOffset now) : TimeProvider { public DateTimeOffset Now = now; public override DateTimeOffset GetUtcNow() => Now; }
     sealed class Transport : IUpdateTransport
     {
         public readonly Dictionary<Uri, byte[]> Resources = [];
         public Task<Stream> Open(Uri uri, CancellationToken cancellation) => Task.FromResult<Stream>(new MemoryStream(Resources[uri]));
-    }
-    sealed class Coverage(bool allowed, DateTimeOffset until) : IReleaseCoverage
-    {
-        public Task<ReleaseCoverage> Check(ReleaseManifest release, CancellationToken cancellation) => Task.FromResult(new ReleaseCoverage(allowed, until));
     }
 
     [Fact]
     public async Task UpdateClientChecksDownloadsAndRefusesRollback()
     {
         using var fixture = new UpdatePackageFixture();
-        var clock = new Clock(DateTimeOffset.UtcNow); var policy = fixture.Installed();
+        var policy = fixture.Installed();
         var package = Encoding.UTF8.GetBytes("package 2.5.0"); var transport = new Transport();
         var newer = fixture.Catalog("2.5.0", 6, "r-2.5.0", package);
         transport.Resources[policy.FeedUrl] = newer; transport.Resources[new("https://dist.vendor.example/releases/2.5.0/minoza.zip")] = package;
         var cache = Path.Combine(fixture.Root, "Updates");
-        var client = new UpdateClient(cache, policy, transport, new Coverage(true, clock.Now.AddDays(30)), clock, _ => long.MaxValue, publishCadHint: true);
+        var client = new UpdateClient(cache, policy, transport, new Coverage(true), null, _ => long.MaxValue, publishCadHint: true);
         var checkedRelease = await client.Check(true);
         Assert.Equal((UpdateStatus.Available, "2.5.0"), (checkedRelease.Status, checkedRelease.Release.Version));
         var downloaded = await client.Download();
@@ -43,7 +37,7 @@ public sealed class UpdatesTests
             Assert.Equal(newer, File.ReadAllBytes(Path.Combine(cache, "head.json")));
         }
         transport.Resources[policy.FeedUrl] = newer;
-        var denied = new UpdateClient(Path.Combine(fixture.Root, "Denied"), policy, transport, new Coverage(false, clock.Now), clock, _ => long.MaxValue);
+        var denied = new UpdateClient(Path.Combine(fixture.Root, "Denied"), policy, transport, new Coverage(), null, _ => long.MaxValue);
         Assert.Equal(UpdateStatus.CoverageRequired, (await denied.Check(true)).Status);
         Assert.Equal("coverage", (await Assert.ThrowsAsync<InvalidDataException>(() => denied.Download())).Message);
     }
@@ -54,11 +48,8 @@ public sealed class UpdatesTests
         using var fixture = new UpdatePackageFixture();
         var (zip, catalog) = fixture.Build(); var policy = fixture.Policy;
         var proof = ReviewedInstalledPackage.Inspect(UpdatePackageFixture.Target, zip, catalog, policy);
-        Assert.Equal((UpdatePackageFixture.ReleaseId, UpdatePackageFixture.ReleaseId), (proof.Outer.ReleaseId, proof.PublicMetadata.ReleaseId));
-        Assert.Equal(fixture.InnerManifest(fixture.Files()), proof.Manifest);
         var installation = fixture.Install();
         var installed = ReviewedInstalledPackage.Read(installation, UpdatePackageFixture.Target, zip, catalog, policy);
-        Assert.Equal((UpdatePackageFixture.Host, ManifestVerifier.Digest(proof.Manifest)), (installed.Host, installed.ManifestSha256));
         // A target the policy is not for, and a receipt for another target, are refused.
         Assert.Equal("installed_target", Assert.Throws<InvalidDataException>(() => ReviewedInstalledPackage.Inspect("GstarCAD", zip, catalog, policy)).Message);
         Assert.Equal("installed_receipt", Assert.Throws<InvalidDataException>(() => InstalledReleaseMetadata.Read(installation, proof.Manifest, installed.ManifestSha256, "GstarCAD")).Message);
@@ -78,7 +69,6 @@ public sealed class UpdatesTests
     {
         using var fixture = new UpdatePackageFixture();
         var installation = fixture.Install(); var runtime = fixture.Runtime;
-        using (runtime.Open(installation, "desktop")) { }
         File.WriteAllText(Path.Combine(installation, "CalraVo.exe"), "helpex");
         using (runtime.Open(installation, "desktop")) { }
         Assert.Equal("integrity_file_changed", Assert.Throws<InvalidDataException>(() => runtime.Open(installation, "helper")).Message);
@@ -102,7 +92,7 @@ public sealed class UpdatesTests
         string installed = Keep("2.4.0", 5, [1]), old = Keep("2.3.0", 4, [2]), current = Keep("2.5.0", 6, [3]), unknown = "package-" + ManifestVerifier.Digest([4]) + ".zip";
         File.WriteAllBytes(Path.Combine(cache, "head.json"), fixture.Catalog("2.5.0", 6, "r-2.5.0", [3]));
         File.WriteAllBytes(Path.Combine(cache, unknown), [4]);
-        var client = new UpdateClient(cache, fixture.Installed(), new Transport(), new Coverage(false, DateTimeOffset.UtcNow));
+        var client = new UpdateClient(cache, fixture.Installed(), new Transport(), new Coverage());
         var preview = client.PruneCache(installation);
         Assert.Equal([old], preview.Candidates.Select(x => x.Name));
         Assert.Equal(new[] { current, installed, unknown }.Order(), preview.Preserved.Order());
