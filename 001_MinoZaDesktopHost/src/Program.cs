@@ -87,7 +87,7 @@ static class Program {
                 startup = runtime.Open(session.Installation, "desktop");
             }
             // Silent runs return before the single-window mutex, so they can run while a window is
-            // open. Both silent modes write the CAD hint. Only AutomaticUpdate checks the feed
+            // open. Both silent modes write the CAD hint. Only CheckUpdates checks the feed
             // now; the other calls Later.
             if (silent) {
                 var observed = session.ReadInstalled();

@@ -1,10 +1,10 @@
 namespace MinoZa.Updates;
 
 /// <summary>
-/// The installed product's authority: its target, the update policy for that target, and the
-/// retained signed catalogs that may name its original, in ordinal order.
+/// The installed product's authority: the retained signed catalogs that may name its original, in
+/// ordinal order.
 /// </summary>
-public sealed record OriginalAuthority(string Target, UpdatePolicy Policy, IReadOnlyList<string> Catalog);
+public sealed record OriginalAuthority(IReadOnlyList<string> Catalog);
 
 /// <summary>
 /// A probe that cannot supply the exact current original by itself; Resolve moves on to its next
@@ -21,13 +21,9 @@ public sealed partial class ProductSetupSession
     public string StatePath => Path.Combine(Cache, "head.json");
 
     /// <summary>
-    /// The authority of the installed target, with at most 512 retained catalogs of the cache.
+    /// The authority of the installed product: at most 512 retained catalogs of the cache.
     /// </summary>
-    public OriginalAuthority Authority()
-    {
-        var target = ProductOriginalMaintenance.TargetHint(this);
-        return new(target, Authority(target), Directory.Exists(Cache) ? [.. Catalogs().Order(StringComparer.Ordinal).Take(512)] : []);
-    }
+    public OriginalAuthority Authority() => new(Directory.Exists(Cache) ? [.. Catalogs().Order(StringComparer.Ordinal).Take(512)] : []);
 
     /// <summary>
     /// Opens the verified original that one probe names. A catalog for another build or licensed

@@ -1,5 +1,6 @@
-namespace MinoZa.Updates;
 using System.Text.RegularExpressions;
+
+namespace MinoZa.Updates;
 
 public sealed partial class UpdateClient {
  /// <summary>
