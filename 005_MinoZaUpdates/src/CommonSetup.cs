@@ -14,7 +14,7 @@ public sealed record SetupProcessResult(int ExitCode, string Output);
 /// interrupted update, then proves the installation it left behind.
 /// </summary>
 public sealed class SignedCommonSetupExecutor(VerifiedFileSetupPackage package, VerifiedInstalledRelease installed,
-    string choiceRoot, ICommonSetupProcessRunner? runner = null) : IReviewedMaintenanceExecutor
+    string choiceRoot, ICommonSetupProcessRunner? runner) : IReviewedMaintenanceExecutor
 {
     /// <summary>
     /// A supplied runner replaces the real PowerShell launch.

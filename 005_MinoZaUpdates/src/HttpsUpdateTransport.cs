@@ -16,7 +16,7 @@ public sealed class HttpsUpdateTransport : IUpdateTransport, IDisposable
 
     public HttpsUpdateTransport(Func<Uri, CancellationToken, Task<string>> ticket)
     {
-        this.ticket = ticket ?? throw new ArgumentNullException(nameof(ticket));
+        this.ticket = ticket;
         // The timeout covers the request up to the response headers; callers bound the body.
         client = new HttpClient(new SocketsHttpHandler { AllowAutoRedirect = false, UseCookies = false }) { Timeout = TimeSpan.FromSeconds(30) };
     }

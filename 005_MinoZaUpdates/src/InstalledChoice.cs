@@ -18,7 +18,6 @@ public static partial class InstalledStateProvider
     /// </summary>
     public static bool ReadChoice(VerifiedInstalledRelease installed, string choiceRoot, CancellationToken cancellation = default)
     {
-        ArgumentNullException.ThrowIfNull(installed);
         PackageStager.AssertNoReparseAncestors(choiceRoot);
         foreach (var attempt in Directory.EnumerateDirectories(choiceRoot))
         {

@@ -250,7 +250,6 @@ public sealed class StartupIntegrityLease : IDisposable
     public static StartupIntegrityLease VerifyAndHold(StartupIntegrityPolicy policy, string reviewedRoot,
         string group, CancellationToken cancellation = default)
     {
-        ArgumentNullException.ThrowIfNull(policy);
         if (!Path.IsPathFullyQualified(reviewedRoot)) {
             throw new IOException("integrity_root");
         }
