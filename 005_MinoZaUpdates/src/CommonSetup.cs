@@ -89,27 +89,10 @@ public sealed class WindowsCommonSetupProcessRunner : ICommonSetupProcessRunner
             target is not ("AutoCADLT" or "GstarCAD") || !Path.IsPathFullyQualified(verifiedScript) ||
             Path.GetFileName(verifiedScript) != "Install-Code.ps1")
             throw new InvalidDataException("common_setup_arguments");
-        var start = new ProcessStartInfo(Path.Combine(Environment.GetFolderPath(
-            Environment.SpecialFolder.System), "WindowsPowerShell", "v1.0", "powershell.exe"))
-        {
-            UseShellExecute = false, CreateNoWindow = true,
-            RedirectStandardOutput = true, RedirectStandardError = true,
-        };
         // Each value is its own argument. The switch takes its value after a colon, the form
         // PowerShell accepts for a switch under -File.
-        foreach (var argument in new[] { "-NoProfile", "-NonInteractive", "-ExecutionPolicy", "Bypass", "-File",
+        return await WindowsFileSetupProcessRunner.Launch(["-NoProfile", "-NonInteractive", "-ExecutionPolicy", "Bypass", "-File",
                     verifiedScript, "-Mode", mode.ToString(), "-Target", target,
-                    "-AutoLoadEnabled:" + (autoLoadEnabled ? "$true" : "$false"), "-JsonResult" })
-            start.ArgumentList.Add(argument);
-        cancellation.ThrowIfCancellationRequested();
-        using var child = Process.Start(start) ?? throw new IOException("setup_start");
-        // Both pipes are read while waiting, so a child that fills one cannot block.
-        var output = WindowsFileSetupProcessRunner.Drain(child.StandardOutput);
-        var error = WindowsFileSetupProcessRunner.Drain(child.StandardError);
-        await child.WaitForExitAsync();
-        string stdout = await output;
-        // Standard error is discarded, but awaiting it still raises its size error.
-        await error;
-        return new(child.ExitCode, stdout);
+                    "-AutoLoadEnabled:" + (autoLoadEnabled ? "$true" : "$false"), "-JsonResult"], cancellation);
     }
 }

@@ -70,16 +70,21 @@ public sealed class WindowsFileSetupProcessRunner : IFileSetupProcessRunner
             target is not ("AutoCADLT" or "GstarCAD") || !Path.IsPathFullyQualified(destination) ||
             Path.GetFileName(verifiedScript) != "INSTALL-LICENSED.ps1")
             throw new InvalidDataException("file_setup_arguments");
+        // ArgumentList passes each value as its own argument, so spaces in paths cannot split or
+        // add arguments.
+        return await Launch(["-NoProfile", "-NonInteractive", "-ExecutionPolicy", "Bypass", "-File",
+                    verifiedScript, "-Mode", mode.ToString(), "-Destination", destination, "-Target", target, "-JsonResult"], cancellation);
+    }
+    /// <summary>Starts Windows PowerShell with these arguments and returns its exit code and standard output.</summary>
+    internal static async Task<SetupProcessResult> Launch(string[] arguments, CancellationToken cancellation)
+    {
         var start = new ProcessStartInfo(Path.Combine(Environment.GetFolderPath(
             Environment.SpecialFolder.System), "WindowsPowerShell", "v1.0", "powershell.exe"))
         {
             UseShellExecute = false, CreateNoWindow = true,
             RedirectStandardOutput = true, RedirectStandardError = true,
         };
-        // ArgumentList passes each value as its own argument, so spaces in paths cannot split or
-        // add arguments.
-        foreach (var argument in new[] { "-NoProfile", "-NonInteractive", "-ExecutionPolicy", "Bypass", "-File",
-                    verifiedScript, "-Mode", mode.ToString(), "-Destination", destination, "-Target", target, "-JsonResult" })
+        foreach (var argument in arguments)
             start.ArgumentList.Add(argument);
         cancellation.ThrowIfCancellationRequested();
         using var child = Process.Start(start) ?? throw new IOException("setup_start");
