@@ -93,7 +93,7 @@ static class Program {
                 var observed = session.ReadInstalled();
                 using var feedTransport = Transport();
                 var coverage = new ProductReleaseCoverage(session.Installation, observed.Installed.Metadata.Release, observed.Policy);
-                var client = new UpdateClient(session.Cache, observed.Policy, feedTransport, coverage, feed: coverage);
+                var client = new UpdateClient(session.Cache, observed.Policy, feedTransport, coverage, publishCadHint: true, feed: coverage);
                 if (mode == DesktopHostMode.CheckUpdates) client.Check(false).GetAwaiter().GetResult();
                 else client.Later();
                 client.WriteCadHint();
@@ -146,8 +146,8 @@ static class Program {
             if (mode == DesktopHostMode.Recover) {
                 using var transport = Transport();
                 var delivery = new ProductDelivery(runtime, session, transport);
-                var recovery = DeliveryProgress.Run(language, (select, token) =>
-                    session.OpenRecovery((target, ct) => delivery.Open(Environment.ProcessPath!, target, DesktopHostMode.Recover, select, ct), token));
+                var recovery = DeliveryProgress.RunMedia(language, (select, selectCatalog, choose, token) =>
+                    session.OpenRecovery((target, ct) => delivery.Open(Environment.ProcessPath!, target, DesktopHostMode.Recover, select, ct, selectCatalog, choose), token));
                 using var form = new MaintenanceForm(mode, language, recovery, false);
                 Application.Run(form);
                 return form.HandoffAccepted ? 71 : 0;
@@ -176,7 +176,7 @@ static class Program {
                                 (selected, ct) => delivery.Open(Environment.ProcessPath!, selected, DesktopHostMode.Configure, select, ct, selectCatalog, choose), cancellation: token)).Apply(target, enabled);
                         return configured;
                     }
-                    var archive = DeliveryProgress.Run(language, (select, token) => delivery.Open(Environment.ProcessPath!, target, DesktopHostMode.Install, select, token));
+                    var archive = DeliveryProgress.RunMedia(language, (select, selectCatalog, choose, token) => delivery.Open(Environment.ProcessPath!, target, DesktopHostMode.Install, select, token, selectCatalog, choose));
                     // The continuation returns to the UI thread. The old lease is then disposed
                     // before a new one is opened on the fresh installation, and the finally block
                     // releases that new one.

@@ -17,8 +17,7 @@ internal static class BrokerStartup
 
     /// <summary>The readiness handle (a positive decimal number), then the helper's own arguments.</summary>
     internal static Request Parse(string[] args) =>
-        args.Length >= 2 && args[0].All(char.IsAsciiDigit) &&
-        long.TryParse(args[0], NumberStyles.None, CultureInfo.InvariantCulture, out var handle) && handle > 0
+        args.Length >= 2 && long.TryParse(args[0], NumberStyles.None, CultureInfo.InvariantCulture, out var handle) && handle > 0
             ? new(args[1..], new(args[0]))
             : throw new ArgumentException("broker_arguments");
 

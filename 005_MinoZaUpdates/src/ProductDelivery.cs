@@ -26,11 +26,13 @@ public sealed class ProductDelivery
     public async Task<VerifiedFileSetupPackage> Open(string imagePath, string target, DesktopHostMode mode, Func<string> selectArchive, CancellationToken cancellation = default, Func<string?>? selectCatalog = null, Func<OriginalArchiveAction>? chooseArchive = null)
     {
         var verifier = new ManifestVerifier(session.Authority(target));
-        // When selectCatalog returns null, the image path is read as the catalog.
-        var signed = File.ReadAllBytes(selectCatalog?.Invoke() ?? imagePath);
+        // When selectCatalog returns null, the catalog is read from CatalogUri, at most 64 KiB.
+        var chosen = selectCatalog?.Invoke(); byte[] signed;
+        if (chosen is not null) signed = File.ReadAllBytes(chosen);
+        else { await using var response = await transport.Open(CatalogUri(target), cancellation); signed = await UpdateWire.ReadBounded(response, 64 * 1024, cancellation); }
         // The catalog must match the running profile's version and licensed release, and be
-        // compatible.
-        ReleaseManifest Verify(byte[] bytes) { var m = verifier.Verify(bytes, DateTimeOffset.UtcNow); if (m.Version != runtime.Profile.Version || m.LicensedRelease != runtime.Profile.LicensedRelease || !verifier.Compatible(m)) throw new InvalidDataException("product_delivery_catalog"); return m; }
+        // compatible. An original catalog may have expired.
+        ReleaseManifest Verify(byte[] bytes) { var m = verifier.Verify(bytes, DateTimeOffset.UtcNow, VerifiedFileSetupPackage.IsOriginalMode(mode)); if (m.Version != runtime.Profile.Version || m.LicensedRelease != runtime.Profile.LicensedRelease || !verifier.Compatible(m)) throw new InvalidDataException("product_delivery_catalog"); return m; }
         var original = Verify(signed);
         var archive = (chooseArchive?.Invoke() ?? OriginalArchiveAction.Download) switch { OriginalArchiveAction.Download => await DownloadOriginal(original, cancellation), OriginalArchiveAction.SelectFile => selectArchive(), _ => throw new OperationCanceledException() };
         return await session.OpenArchive(signed, archive, target, mode, cancellation);

@@ -27,9 +27,10 @@ public sealed partial class ProductSetupSession
 
     /// <summary>
     /// Opens the verified original that one probe names. A catalog for another build or licensed
-    /// release is challenged. The retained archive is used when present; otherwise the original
-    /// media supply the package, and without them the probe is challenged. A catalog that fails its
-    /// signature, or a package that fails verification, throws.
+    /// release is challenged, and so is a missing probe while retained catalogs remain. The retained
+    /// archive is used when present; otherwise the original media supply the package, and without
+    /// them the probe is challenged. A catalog that fails its signature, or a package that fails
+    /// verification, throws.
     /// </summary>
     public async Task<VerifiedFileSetupPackage> OpenOriginalCatalog(string probe, Func<string, CancellationToken, Task<VerifiedFileSetupPackage>>? originalMedia, DesktopHostMode mode, CancellationToken cancellation = default)
     {
@@ -45,6 +46,7 @@ public sealed partial class ProductSetupSession
             var retained = Path.Combine(Cache, "package-" + release.Package.Sha256 + ".zip");
             if (File.Exists(retained)) return await OpenArchive(signed, retained, target, mode, cancellation);
         }
+        else if (Authority().Catalog.Count != 0) throw new MaintenanceRequestChallengedException("original_probe_missing");
         if (originalMedia is null) throw new MaintenanceRequestChallengedException("maintenance_original_required");
         var media = await originalMedia(target, cancellation);
         // Media opened for another mode, or another release than the probe's catalog, are not this original.

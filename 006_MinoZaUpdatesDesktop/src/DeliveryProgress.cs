@@ -10,9 +10,6 @@ namespace MinoZa.Updates.Desktop;
 /// </summary>
 static class DeliveryProgress
 {
-    internal static T Run<T>(string language, Func<Func<string>, CancellationToken, Task<T>> work) =>
-        Show(language, (window, token) => work(() => SelectArchive(window, language), token));
-
     internal static T RunMedia<T>(string language, Func<Func<string>, Func<string?>, Func<OriginalArchiveAction>, CancellationToken, Task<T>> work) =>
         Show(language, (window, token) => work(() => SelectArchive(window, language), () => SelectCatalog(window, language), () => Choose(window, language), token));
 
@@ -43,7 +40,7 @@ static class DeliveryProgress
         return dialog.ShowDialog(owner) == DialogResult.OK ? dialog.FileName : throw new OperationCanceledException();
     });
 
-    /// <summary>Null when the user picks no catalog file: the caller then reads the running image as the catalog.</summary>
+    /// <summary>Null when the user picks no catalog file: the caller then reads the release's catalog from the package host.</summary>
     static string? SelectCatalog(Form owner, string language) => owner.Invoke(() =>
     {
         using var dialog = new OpenFileDialog { Title = language == "el" ? "Επιλογή του υπογεγραμμένου καταλόγου (signed.json)" : "Select the signed catalog (signed.json)", Filter = "JSON (*.json)|*.json", CheckFileExists = true };

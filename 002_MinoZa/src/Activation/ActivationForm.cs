@@ -104,7 +104,7 @@ sealed partial class ActivationForm : Form
     {
         copy.Language, setup, Title = subtitle.Text, Button = action.Text, Status = status.Text,
         Label = setup ? codeLabel.Text : selectionLabel.Text,
-        Busy = false, Completed = true, Reconfigure = false, Folder = false, ManualLoad = false
+        Busy = busy, Completed = completed, Reconfigure = configure.Visible, Folder = folder.Visible, ManualLoad = false
     };
     /// <summary>
     /// Preview-only check that switching language keeps every input; it flips the language,

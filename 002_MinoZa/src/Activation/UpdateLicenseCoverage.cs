@@ -17,9 +17,9 @@ public static class UpdateLicenseCoverage
         FileState installedReceipt = FileStability.Capture(Receipt.PathFor(installedRoot));
         FileState installedPublicPath = FileStability.Capture(publicPath);
         PersonalConfig config = PersonalConfig.Load(publicPath);
-        // A requested release that is not newer than the installed one throws instead of returning
-        // null, so the caller sees a rejection rather than missing coverage.
-        if (requestedRelease <= config.Release || requestedRelease != 60) throw new InvalidDataException("installed_build_not_newer");
+        // A requested release older than the installed one, or other than 60, throws instead of
+        // returning null, so the caller sees a rejection rather than missing coverage.
+        if (requestedRelease < config.Release || requestedRelease != 60) throw new InvalidDataException("installed_build_not_newer");
         PublicTrust trust = VerifiedStateStore.ReadTrust(root);
         DeviceState? cached;
         try
