@@ -69,6 +69,21 @@ public sealed class ActivationTests
     }
 
     [Fact]
+    public async Task UpdateCoverageGoesOnForTheInstalledLicensedReleaseAndRefusesAnOlderOne()
+    {
+        string root = Directory.CreateTempSubdirectory("minoza-coverage-").FullName;
+        try
+        {
+            // The configuration as ActivationService writes it for release 60.
+            File.WriteAllBytes(Path.Combine(root, "test-package.json"), JsonSerializer.SerializeToUtf8Bytes(new PersonalConfig(Protocol.Token(), "org", "subject", "ab12cd34", 60, "production", ActivationService.Endpoint), ActivationService.Json));
+            Assert.Equal("installed_build_not_newer", (await Assert.ThrowsAsync<InvalidDataException>(() => UpdateLicenseCoverage.ReadAsync(root, 59))).Message);
+            // Release 60 gets past that check to the built-in production trust, which this build does not embed.
+            Assert.Equal("production_trust_unconfigured", (await Assert.ThrowsAsync<InvalidDataException>(() => UpdateLicenseCoverage.ReadAsync(root, 60))).Message);
+        }
+        finally { Directory.Delete(root, true); }
+    }
+
+    [Fact]
     public void LanguagePreferenceIsSavedResolvedAndRefused()
     {
         string directory = Path.Combine(Path.GetTempPath(), "minoza-language-" + Guid.NewGuid().ToString("N"));

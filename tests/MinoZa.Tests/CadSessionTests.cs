@@ -78,6 +78,21 @@ public sealed class CadSessionTests : IDisposable
     }
 
     [Fact]
+    public async Task BrokerDeniesACheckOnceTheLeaseExpiredUnrenewed()
+    {
+        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        string folder = Folder(), nonce = Protocol.Token();
+        var (broker, client, server, clock, session, _) = await Broker(key, folder);
+        using var _client = client;
+        server.Kind = "denial";
+        clock.Now += TimeSpan.FromSeconds(1300);
+        var check = Operation(folder, "CHECK", nonce, session);
+        Assert.False(await broker.TickAsync());
+        Assert.Equal(Answer("DENY", nonce, session, "command", "LICENSE_NOT_AUTHORIZED"), File.ReadAllText(check + ".response"));
+        await broker.DrainAsync();
+    }
+
+    [Fact]
     public void SessionFilesReadOnlyStrictLineFilesAndReplyThroughAPendingFile()
     {
         string folder = Folder();
@@ -139,6 +154,17 @@ public sealed class CadSessionTests : IDisposable
         Assert.Equal(Answer("DENY", nonce, "", "OPEN", "PACKAGE_OR_STATE_ERROR"), File.ReadAllText(valid + ".response"));
         Assert.Equal(4, await Helper(malformed));
         Assert.False(File.Exists(malformed + ".response"));
+    }
+
+    [Fact]
+    public async Task LaunchStartsTheBrokerAndFailsWhenItExitsWithoutTheLease()
+    {
+        string folder = Folder(), nonce = Protocol.Token();
+        var request = Write(folder, "mlses", $"{Header}\nOPEN\n{nonce}\n60\nEND\n");
+        var broker = Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "CalraVo.exe" : "CalraVo");
+        Assert.Equal("broker_exited", (await Assert.ThrowsAsync<IOException>(() => BrokerStartup.Launch(broker, [request]))).Message);
+        // The reply is the broker's own: this process wrote none.
+        Assert.Equal(Answer("DENY", nonce, "", "OPEN", "PACKAGE_OR_STATE_ERROR"), File.ReadAllText(request + ".response"));
     }
 
     static async Task<int> Helper(string request)

@@ -44,4 +44,22 @@ public sealed class InstallTests
         Assert.Empty(Directory.EnumerateFiles(session.Cache, "package-*.zip"));
         Assert.Equal("retained_package_missing_or_changed", Assert.Throws<InvalidDataException>(() => session.ReadInstalled()).Message);
     }
+
+    [Fact]
+    public async Task HostDeliveryOpensTheSetupMediaOrTheCatalogAndPackageFromThePackageHost()
+    {
+        using var fixture = new UpdatePackageFixture();
+        var (zip, catalog) = fixture.Build(); var session = fixture.Session(); var transport = new Transport();
+        var delivery = new ProductDelivery(fixture.Runtime, session, transport);
+        // The catalog and the original ZIP of the setup media, chosen by the user; nothing is fetched.
+        string chosen = Path.Combine(fixture.Root, "signed.json"); File.WriteAllBytes(chosen, catalog);
+        var media = await delivery.Open(Environment.ProcessPath!, Target, DesktopHostMode.Install, () => zip, default, () => chosen, () => OriginalArchiveAction.SelectFile);
+        Assert.Equal((ReleaseId, DesktopHostMode.Install), (media.Metadata.ReleaseId, media.Mode));
+        // No catalog chosen: the release's catalog and its package come from the package host, and the download installs.
+        transport.Resources[new($"https://dist.vendor.example/releases/{UpdatePackageFixture.Version}/signed.json")] = catalog;
+        transport.Resources[new($"https://dist.vendor.example/releases/{UpdatePackageFixture.Version}/minoza.zip")] = File.ReadAllBytes(zip);
+        var downloaded = await delivery.Open(Environment.ProcessPath!, Target, DesktopHostMode.Install, () => throw new OperationCanceledException(), default, () => null, () => OriginalArchiveAction.Download);
+        await session.Install(downloaded, Target, true, new ScriptRunner(session.Installation, session.Choice), _ => long.MaxValue);
+        Assert.Equal(ReleaseId, session.ReadInstalled().Installed.Metadata.ReleaseId);
+    }
 }

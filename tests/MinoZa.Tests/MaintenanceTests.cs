@@ -87,6 +87,24 @@ public sealed class MaintenanceTests
     }
 
     [Fact]
+    public async Task RepairFindsTheRetainedOriginalWithoutAHeadAndOpensSavedMediaWhoseCatalogExpired()
+    {
+        using var fixture = new UpdatePackageFixture();
+        var (session, _) = await fixture.InstalledSession();
+        // Before an update check writes head.json, the retained catalog names the original and the media are not asked for.
+        File.Delete(session.StatePath);
+        var retained = await ProductRepair.Prepare(session, default, (_, _) => throw new InvalidOperationException("media_asked"));
+        Assert.Equal((ReleaseId, DesktopHostMode.Repair), (retained.Package.Metadata.ReleaseId, retained.Package.Mode));
+        // Without the retained archive the host opens the saved original media, whose catalog has expired since.
+        foreach (var archive in Directory.EnumerateFiles(session.Cache, "package-*.zip")) File.Delete(archive);
+        string zip = Path.Combine(fixture.Root, "package.zip"), expired = Path.Combine(fixture.Root, "signed.json");
+        File.WriteAllBytes(expired, fixture.Catalog(UpdatePackageFixture.Version, 5, ReleaseId, File.ReadAllBytes(zip), expires: fixture.Published.AddHours(1)));
+        var delivery = new ProductDelivery(fixture.Runtime, session, new Transport());
+        var selection = await ProductRepair.Prepare(session, default, (target, ct) => delivery.Open(Environment.ProcessPath!, target, DesktopHostMode.Repair, () => zip, ct, () => expired, () => OriginalArchiveAction.SelectFile));
+        Assert.Equal((ReleaseId, DesktopHostMode.Repair), (selection.Package.Metadata.ReleaseId, selection.Package.Mode));
+    }
+
+    [Fact]
     public async Task UninstallRemovesEveryManagedFileAndResumesAStartedRemoval()
     {
         using var fixture = new UpdatePackageFixture();

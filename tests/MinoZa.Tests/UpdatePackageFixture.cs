@@ -71,8 +71,8 @@ internal sealed class UpdatePackageFixture : IDisposable
     }
 
     /// <summary>A signed catalog for a package of these bytes.</summary>
-    public byte[] Catalog(string version, long sequence, string releaseId, byte[] package, string[]? notes = null) => Sign(ManifestVerifier.SigningBytes, UpdateWire.Write(
-        new ReleaseManifest(1, Product, "stable", releaseId, Release, sequence, version, Published, Published, Published.AddDays(30), [Host], "1.2.0", Protocol, "1.0.0",
+    public byte[] Catalog(string version, long sequence, string releaseId, byte[] package, string[]? notes = null, DateTimeOffset? expires = null) => Sign(ManifestVerifier.SigningBytes, UpdateWire.Write(
+        new ReleaseManifest(1, Product, "stable", releaseId, Release, sequence, version, Published, Published, expires ?? Published.AddDays(30), [Host], "1.2.0", Protocol, "1.0.0",
             new ReleasePackage($"https://dist.vendor.example/releases/{version}/minoza.zip", package.Length, ManifestVerifier.Digest(package)), new ReleaseNotes(notes ?? [], [], []))));
 
     /// <summary>Lays an installation of the built package, with its receipt for the target.</summary>
@@ -110,4 +110,11 @@ internal sealed class Coverage(bool allowed = false) : IReleaseCoverage
 {
     public bool Allowed = allowed; public int Asked;
     public Task<ReleaseCoverage> Check(ReleaseManifest release, CancellationToken cancellation) { Asked++; return Task.FromResult(new ReleaseCoverage(Allowed, DateTimeOffset.UtcNow.AddDays(30))); }
+}
+
+/// <summary>The package host at the IUpdateTransport seam: serves only the resources it holds.</summary>
+internal sealed class Transport : IUpdateTransport
+{
+    public readonly Dictionary<Uri, byte[]> Resources = [];
+    public Task<Stream> Open(Uri uri, CancellationToken cancellation) => Task.FromResult<Stream>(new MemoryStream(Resources[uri]));
 }

@@ -5,12 +5,6 @@ namespace MinoZa.Tests;
 
 public sealed class UpdatesTests
 {
-    sealed class Transport : IUpdateTransport
-    {
-        public readonly Dictionary<Uri, byte[]> Resources = [];
-        public Task<Stream> Open(Uri uri, CancellationToken cancellation) => Task.FromResult<Stream>(new MemoryStream(Resources[uri]));
-    }
-
     [Fact]
     public async Task UpdateClientChecksDownloadsAndRefusesRollback()
     {
