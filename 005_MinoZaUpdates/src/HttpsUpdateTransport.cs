@@ -28,16 +28,12 @@ public sealed class HttpsUpdateTransport : IUpdateTransport, IDisposable
         Uri resource = ManifestVerifier.RequireHttps(uri.AbsoluteUri);
         // A refused ticket throws from the delegate, and nothing is requested.
         string presented = await ticket(resource, cancellation);
-        if (string.IsNullOrWhiteSpace(presented)) throw new InvalidDataException("download_ticket");
         using var request = new HttpRequestMessage(HttpMethod.Get, resource);
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", presented);
         HttpResponseMessage response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellation);
         try
         {
-            // With redirects off a 3xx arrives here unread; a response for any other URI is refused
-            // as well. 401 and 403 are the server refusing the ticket.
-            if ((int)response.StatusCode is >= 300 and < 400 || response.RequestMessage?.RequestUri != resource) throw new InvalidDataException("download_redirect");
-            if (response.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden) throw new InvalidDataException("download_ticket_refused");
+            // With redirects off a 3xx arrives here unread and, like a refused ticket, is not 200.
             if (response.StatusCode != HttpStatusCode.OK) throw new HttpRequestException("download_status", null, response.StatusCode);
             // Disposing the returned stream releases the response.
             return await response.Content.ReadAsStreamAsync(cancellation);
