@@ -48,7 +48,7 @@ public static class InstalledPackageRetention
             File.Move(path, Path.Combine(root, ".mldd-preserved-" + Guid.NewGuid().ToString("N") + "-" + Path.GetFileName(path)));
         }
         // Rejects UNC paths, drive roots, and the installation directory or anything inside it.
-        if (root.StartsWith(@"\\", StringComparison.Ordinal) || root == Path.GetPathRoot(root) || root.Equals(installation, StringComparison.OrdinalIgnoreCase)
+        if (root.StartsWith(@"\\", StringComparison.Ordinal) || root == Path.GetPathRoot(root) || root.Equals(Path.GetFullPath(installation).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar), StringComparison.OrdinalIgnoreCase)
             || root.StartsWith(Path.GetFullPath(installation).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             throw new IOException("retained_cache_root");
         RejectExistingLinks(root);

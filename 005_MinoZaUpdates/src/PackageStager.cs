@@ -109,7 +109,7 @@ public static class PackageStager
         catch
         {
             // Never delete an attacker-created reparse point as if it were our temporary directory.
-            if (Path.GetDirectoryName(temporary) == root && Path.GetFileName(temporary).StartsWith(".mldd-stage-", StringComparison.Ordinal) && Directory.Exists(temporary) && (File.GetAttributes(temporary) & FileAttributes.ReparsePoint) == 0)
+            if (Path.GetDirectoryName(temporary) == Path.TrimEndingDirectorySeparator(root) && Path.GetFileName(temporary).StartsWith(".mldd-stage-", StringComparison.Ordinal) && Directory.Exists(temporary) && (File.GetAttributes(temporary) & FileAttributes.ReparsePoint) == 0)
                 Directory.Delete(temporary, true);
             // The original exception propagates after cleanup.
             throw;

@@ -91,7 +91,7 @@ public sealed class ManifestVerifier
             if(release.LocalizedNotes.Count is <1 or >8||release.LocalizedNotes.Keys.Distinct(StringComparer.OrdinalIgnoreCase).Count()!=release.LocalizedNotes.Count)throw new InvalidDataException("localized_notes");
             foreach(var (language,notes) in release.LocalizedNotes)
             {
-                if(language=="el"||!Regex.IsMatch(language,"^[a-z]{2,3}(?:-[A-Za-z0-9]{2,8}){0,2}$"))throw new InvalidDataException("language");
+                if(!Regex.IsMatch(language,"^[a-z]{2,3}(?:-[A-Za-z0-9]{2,8}){0,2}$"))throw new InvalidDataException("language");
                 ValidateNotes(notes);
             }
         }

@@ -71,9 +71,9 @@ internal sealed class UpdatePackageFixture : IDisposable
     }
 
     /// <summary>A signed catalog for a package of these bytes.</summary>
-    public byte[] Catalog(string version, long sequence, string releaseId, byte[] package, string[]? notes = null, DateTimeOffset? expires = null) => Sign(ManifestVerifier.SigningBytes, UpdateWire.Write(
+    public byte[] Catalog(string version, long sequence, string releaseId, byte[] package, string[]? notes = null, DateTimeOffset? expires = null, Dictionary<string, ReleaseNotes>? localized = null) => Sign(ManifestVerifier.SigningBytes, UpdateWire.Write(
         new ReleaseManifest(1, Product, "stable", releaseId, Release, sequence, version, Published, Published, expires ?? Published.AddDays(30), [Host], "1.2.0", Protocol, "1.0.0",
-            new ReleasePackage($"https://dist.vendor.example/releases/{version}/minoza.zip", package.Length, ManifestVerifier.Digest(package)), new ReleaseNotes(notes ?? [], [], []))));
+            new ReleasePackage($"https://dist.vendor.example/releases/{version}/minoza.zip", package.Length, ManifestVerifier.Digest(package)), new ReleaseNotes(notes ?? [], [], []), localized)));
 
     /// <summary>Lays an installation of the built package, with its receipt for the target.</summary>
     public string Install(string target = Target)

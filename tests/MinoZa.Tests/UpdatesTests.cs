@@ -11,7 +11,7 @@ public sealed class UpdatesTests
         using var fixture = new UpdatePackageFixture();
         var policy = fixture.Installed();
         var package = Encoding.UTF8.GetBytes("package 2.5.0"); var transport = new Transport();
-        var newer = fixture.Catalog("2.5.0", 6, "r-2.5.0", package);
+        var newer = fixture.Catalog("2.5.0", 6, "r-2.5.0", package, localized: new() { ["el"] = new(["Νέο"], [], []) });
         transport.Resources[policy.FeedUrl] = newer; transport.Resources[new("https://dist.vendor.example/releases/2.5.0/minoza.zip")] = package;
         var cache = Path.Combine(fixture.Root, "Updates");
         var client = new UpdateClient(cache, policy, transport, new Coverage(true), null, _ => long.MaxValue, publishCadHint: true);
@@ -20,6 +20,8 @@ public sealed class UpdatesTests
         var downloaded = await client.Download();
         Assert.Equal(package, File.ReadAllBytes(downloaded));
         Assert.Equal(UpdateStatus.Ready, client.Snapshot().Status);
+        // The notes in the reader's language come with the release, as the release-notes window reads them.
+        Assert.Equal(["Νέο"], client.History()[0].LocalizedNotes!["el"].Additions);
         Assert.StartsWith("MLDD-UPDATES-1\nready\n", File.ReadAllText(Path.Combine(cache, "cad-update-hint.txt")));
         client.Later();
         Assert.Equal(UpdateStatus.Snoozed, client.Snapshot().Status);
