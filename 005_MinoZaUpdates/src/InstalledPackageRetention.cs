@@ -47,12 +47,12 @@ public static class InstalledPackageRetention
                 throw new InvalidDataException("retained_source_changed");
             File.Move(path, Path.Combine(root, ".mldd-preserved-" + Guid.NewGuid().ToString("N") + "-" + Path.GetFileName(path)));
         }
+        string install = Path.GetFullPath(installation).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
         // Rejects UNC paths, drive roots, and the installation directory or anything inside it.
-        if (root.StartsWith(@"\\", StringComparison.Ordinal) || root == Path.GetPathRoot(root) || root.Equals(Path.GetFullPath(installation).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar), StringComparison.OrdinalIgnoreCase)
+        if (root.StartsWith(@"\\", StringComparison.Ordinal) || root == Path.GetPathRoot(root) || root.Equals(install, StringComparison.OrdinalIgnoreCase)
             || root.StartsWith(Path.GetFullPath(installation).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             throw new IOException("retained_cache_root");
         RejectExistingLinks(root);
-        string install = Path.GetFullPath(installation).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
         // The path is uppercased first, so case variants of one installation share one mutex. The
         // hex digest also keeps the mutex name a fixed length.
         string scope = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(install.ToUpperInvariant())));
