@@ -6,7 +6,7 @@ using MinoZa.Updates;
 namespace MinoZa.Tests;
 
 /// <summary>
-/// Test packages for 005, made at run time: a signing key, a ProtectedProductRuntime whose pin holds
+/// Test packages for MinoZa.Updates, made at run time: a signing key, a ProtectedProductRuntime whose pin holds
 /// it, signed catalogs and a package zip laid out as VerifiedFileSetupPackage requires (installer
 /// manifest, scripts, payload with MLDD-RELEASE.json and a signed MLDD-INTEGRITY.json).
 /// </summary>
