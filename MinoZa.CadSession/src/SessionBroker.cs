@@ -168,8 +168,8 @@ internal sealed class SessionBroker
             SessionFiles.CheckedPath(input, "mlopx");
             File.Delete(input);
         }
-        catch (Exception file) when (file is IOException or UnauthorizedAccessException
-                                           or InvalidDataException or ArgumentException) { }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException
+                                            or InvalidDataException or ArgumentException) { }
     }
 }
 

@@ -19,9 +19,9 @@ static class Program {
                 staged = ProtectedProductRuntime.ReadEmbedded(typeof(Program).Assembly)
                     ?? throw new InvalidDataException("protected_profile_unconfigured");
                 var stagedMode = args[0] == "--staged-repair" ? DesktopHostMode.Repair : args[0] == "--staged-uninstall" ? DesktopHostMode.Uninstall : DesktopHostMode.Update;
-                var stagedArchive = args[1];
+                var stageDirectory = args[1];
                 var session = ProductSetupSession.ForCurrentUser(staged);
-                using var requested = ProductUpdateHandoff.Accept(stagedArchive, session, mode: stagedMode).GetAwaiter().GetResult();
+                using var requested = ProductUpdateHandoff.Accept(stageDirectory, session, mode: stagedMode).GetAwaiter().GetResult();
                 using var window = new MaintenanceForm(stagedMode, requested.Language, requested.Flow, true);
                 Application.Run(window);
                 return 0;

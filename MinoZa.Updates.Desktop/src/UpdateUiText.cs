@@ -95,11 +95,11 @@ internal sealed record UpdateUiText(
     {
         // A non-null language overrides the current UI culture entirely. Only null falls back to
         // the culture name.
-        var caller = language ?? CultureInfo.CurrentUICulture.Name;
+        var cultureName = language ?? CultureInfo.CurrentUICulture.Name;
         // Matches "el" or any "el-" tag such as "el-GR", ignoring case; every other name, e.g.
         // "en-GB" or "fr", gets English.
-        return caller.Equals("el", StringComparison.OrdinalIgnoreCase) ||
-            caller.StartsWith("el-", StringComparison.OrdinalIgnoreCase)
+        return cultureName.Equals("el", StringComparison.OrdinalIgnoreCase) ||
+            cultureName.StartsWith("el-", StringComparison.OrdinalIgnoreCase)
                 ? Greek
                 : English;
     }

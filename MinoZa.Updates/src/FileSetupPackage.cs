@@ -110,7 +110,7 @@ public sealed class VerifiedFileSetupPackage
                     if (candidate.Length != entry.Length || !SHA256.HashData(candidate).SequenceEqual(SHA256.HashData(stream))) throw new InvalidDataException("setup_file_changed");
                 }
                 // Set equality fails on extra files in the directory as well as on missing ones.
-                if (!WalkFiles(Directory).Select(@file => Path.GetRelativePath(Directory, CheckedPath(@file)).Replace('\\', '/')).ToHashSet(StringComparer.OrdinalIgnoreCase).SetEquals(archived)) throw new InvalidDataException("setup_inventory_changed");
+                if (!WalkFiles(Directory).Select(path => Path.GetRelativePath(Directory, CheckedPath(path)).Replace('\\', '/')).ToHashSet(StringComparer.OrdinalIgnoreCase).SetEquals(archived)) throw new InvalidDataException("setup_inventory_changed");
                 return new SetupReadLease(held, Path.Combine(Directory, "Installer", "INSTALL-LICENSED.ps1"));
             }
         }

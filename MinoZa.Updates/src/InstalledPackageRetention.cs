@@ -56,10 +56,10 @@ public static class InstalledPackageRetention
         // The path is uppercased first, so case variants of one installation share one mutex. The
         // hex digest also keeps the mutex name a fixed length.
         string scope = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(install.ToUpperInvariant())));
-        using Mutex scoped = new(false, @"Local\MinoZaInstall-" + scope);
+        using Mutex mutex = new(false, @"Local\MinoZaInstall-" + scope);
         bool entered;
         // A zero timeout makes a concurrent install fail fast as installer_busy.
-        try { entered = scoped.WaitOne(0); }
+        try { entered = mutex.WaitOne(0); }
         catch (AbandonedMutexException) { entered = true; }
         if (!entered) throw new IOException("installer_busy");
         try
@@ -153,7 +153,7 @@ public static class InstalledPackageRetention
             finally { if (File.Exists(headTemporary)) File.Delete(headTemporary); }
             return new(catalog, archive, manifestHash);
         }
-        finally { scoped.ReleaseMutex(); }
+        finally { mutex.ReleaseMutex(); }
     }
 
     private static bool MatchingArchive(string path, ReleasePackage package)

@@ -66,15 +66,15 @@ public sealed class ProductCleanup(ProductSetupSession session)
         if (cache.Blocked is { } blockedCache) preserved.Add("cache/" + blockedCache);
         using var cacheLock = CacheLock();
         var catalog = new Dictionary<string, Source>(StringComparer.Ordinal);
-        foreach (var signature in Directory.EnumerateFiles(session.Cache, "release-*.json").Take(512))
+        foreach (var catalogPath in Directory.EnumerateFiles(session.Cache, "release-*.json").Take(512))
         {
             cancellation.ThrowIfCancellationRequested();
             try
             {
-                byte[] signed = ProductSetupSession.ReadBounded(signature);
+                byte[] signed = ProductSetupSession.ReadBounded(catalogPath);
                 // A file whose name does not match the digest of its own bytes is skipped. It is
                 // not reported as preserved.
-                if (Path.GetFileName(signature) != "release-" + ManifestVerifier.Digest(signed) + ".json") continue;
+                if (Path.GetFileName(catalogPath) != "release-" + ManifestVerifier.Digest(signed) + ".json") continue;
                 // Lifetime is ignored so that expired releases still identify packages already on
                 // disk.
                 var release = new ManifestVerifier(state.Policy).Verify(signed, DateTimeOffset.UtcNow, historyOnly: true);
@@ -84,7 +84,7 @@ public sealed class ProductCleanup(ProductSetupSession session)
                 // The first entry for a digest wins.
                 catalog.TryAdd(ManifestVerifier.Digest(proof.Manifest), new(zip, signed, proof));
             }
-            catch (Exception e) when (Expected(e)) { preserved.Add("catalog/" + Path.GetFileName(signature)); }
+            catch (Exception e) when (Expected(e)) { preserved.Add("catalog/" + Path.GetFileName(catalogPath)); }
         }
         var candidates = new List<Tree>();
         var recent = new List<(Tree Tree, string ReleaseId, DateTime Write)>();
@@ -333,8 +333,8 @@ public sealed class ProductCleanup(ProductSetupSession session)
             {
                 cancellation.ThrowIfCancellationRequested(); string path = Path.Combine(tree.Path, file.Key);
                 PackageStager.AssertNoReparseAncestors(path);
-                using (var bytes = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.None))
-                if (Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant() != file.Value) throw new IOException("cleanup_changed");
+                using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.None))
+                if (Convert.ToHexString(SHA256.HashData(stream)).ToLowerInvariant() != file.Value) throw new IOException("cleanup_changed");
                 File.Delete(path);
             }
         }

@@ -13,16 +13,16 @@ this.runtime=runtime;Installation=Root(installation);Cache=Root(cache);Choice=Ro
 // separator keeps a sibling such as "Production2" from matching "Production", and the comparison
 // ignores case.
 if(Cache.Equals(Installation,StringComparison.OrdinalIgnoreCase)||Cache.StartsWith(Installation+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase))throw new IOException("product_cache_root");}
-public static ProductSetupSession ForCurrentUser(ProtectedProductRuntime runtime){var x=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"MinoZa","DuctDesign");return new(runtime,Path.Combine(x,"Production"),Path.Combine(x,"Updates"),Path.Combine(x,"AutoloadState"));}
+public static ProductSetupSession ForCurrentUser(ProtectedProductRuntime runtime){var productRoot=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"MinoZa","DuctDesign");return new(runtime,Path.Combine(productRoot,"Production"),Path.Combine(productRoot,"Updates"),Path.Combine(productRoot,"AutoloadState"));}
 /// <summary>
 /// Only the two listed targets map to a host key; anything else throws.
 /// </summary>
 public UpdatePolicy Authority(string target)=>runtime.Authority(target switch{"AutoCADLT"=>"AutoCADLT2027","GstarCAD"=>"GstarCAD2025",_=>throw new InvalidDataException("product_target")});
 public VerifiedInstallationState ReadInstalled(CancellationToken cancellation=default){
 var receipt=UpdateWire.Read<JsonElement>(ReadBounded(Path.Combine(Installation,"MLDD-INSTALL.json")),65536);
-string target=receipt.GetProperty("target").GetString()??"", signature=receipt.GetProperty("manifestSHA256").GetString()??"";
+string target=receipt.GetProperty("target").GetString()??"", manifestDigest=receipt.GetProperty("manifestSHA256").GetString()??"";
 // The receipt's digest must be well formed before it is compared.
-if(!ReleaseMetadataContract.Digest(signature))throw new InvalidDataException("product_receipt_hint");
+if(!ReleaseMetadataContract.Digest(manifestDigest))throw new InvalidDataException("product_receipt_hint");
 var release=ReleaseMetadataContract.Read(ReadBounded(Path.Combine(Installation,"MLDD-RELEASE.json"))); var policy=Authority(target);
 if(!Directory.Exists(Cache))throw new IOException("retained_package_missing");
 // Catalogs are tried in turn. One that fails with the listed exception types, or names another
@@ -33,7 +33,7 @@ var manifest=new ManifestVerifier(policy).Verify(signed,DateTimeOffset.UtcNow,hi
 if(manifest.Version!=release.Version||manifest.ReleaseId!=release.ReleaseId)continue; var retained=Path.Combine(Cache,$"package-{manifest.Package.Sha256}.zip");
 // The retained archive must reproduce the exact manifest digest recorded in the install receipt,
 // not just the same version.
-if(ManifestVerifier.Digest(ReviewedInstalledPackage.Inspect(target,retained,signed,policy,cancellation).Manifest)!=signature)continue;
+if(ManifestVerifier.Digest(ReviewedInstalledPackage.Inspect(target,retained,signed,policy,cancellation).Manifest)!=manifestDigest)continue;
 return InstalledStateProvider.Read(Installation,target,Choice,retained,signed,policy,cancellation);
 }catch(Exception exception) when(exception is IOException or InvalidDataException or System.Security.Cryptography.CryptographicException or FormatException or JsonException){}}
 throw new InvalidDataException("retained_package_missing_or_changed");}

@@ -118,11 +118,11 @@ public static class ProductUpdateHandoff
     /// The staged copy's side: binds the parent's request to the stage it runs from, reports ready,
     /// checks the parent's decision, and accepts once it holds the parent as its verified host.
     /// </summary>
-    public static async Task<Acceptance> Accept(string stagedArchive, ProductSetupSession session, DesktopHostMode mode, CancellationToken cancellation = default)
+    public static async Task<Acceptance> Accept(string stageDirectory, ProductSetupSession session, DesktopHostMode mode, CancellationToken cancellation = default)
     {
-        if (mode is not (DesktopHostMode.Update or DesktopHostMode.Uninstall or DesktopHostMode.Repair) || !Path.IsPathFullyQualified(stagedArchive)) throw new InvalidDataException("handoff_mode");
+        if (mode is not (DesktopHostMode.Update or DesktopHostMode.Uninstall or DesktopHostMode.Repair) || !Path.IsPathFullyQualified(stageDirectory)) throw new InvalidDataException("handoff_mode");
         // The stage must be one that PackageStager made in this session's staging root.
-        var stage = Path.GetFullPath(stagedArchive).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar); var name = Path.GetFileName(stage);
+        var stage = Path.GetFullPath(stageDirectory).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar); var name = Path.GetFileName(stage);
         if (!string.Equals(Path.GetDirectoryName(stage), session.Staging, StringComparison.OrdinalIgnoreCase) || !Regex.IsMatch(name, "\\Amldd-ready-[a-f0-9]{32}\\z")) throw new InvalidDataException("handoff_stage");
         string channel = stage + ".handoff", decisionPath = Path.Combine(channel, DecisionFile);
         var request = UpdateWire.Read<ProductHandoffRequest>(ProductSetupSession.ReadBounded(Path.Combine(channel, RequestFile)), 65_536);

@@ -123,7 +123,7 @@ public sealed record InitialFileSetupResult(string BinaryState, bool Retained, s
     /// </summary>
     public bool Completed => BinaryState == "rolledBack" || (BinaryState == "committed" && Retained);
 }
-public sealed class SignedInitialFileSetup(VerifiedFileSetupPackage package, IFileSetupProcessRunner? process = null)
+public sealed class SignedInitialFileSetup(VerifiedFileSetupPackage package, IFileSetupProcessRunner? runner = null)
 {
     /// <summary>
     /// Resumes an interrupted first install from the verified original: the journal is proven under
@@ -138,7 +138,7 @@ public sealed class SignedInitialFileSetup(VerifiedFileSetupPackage package, IFi
             throw new InvalidDataException("initial_recovery_context");
         using var sourceLease = package.LockAndVerify();
         ValidateInitialJournal(root, target);
-        var r = await (process ?? new WindowsFileSetupProcessRunner()).Run(sourceLease.Script, DesktopHostMode.Recover, root, target, cancellation);
+        var r = await (runner ?? new WindowsFileSetupProcessRunner()).Run(sourceLease.Script, DesktopHostMode.Recover, root, target, cancellation);
         if (r.ExitCode != 0) throw new InvalidDataException("file_setup_failed");
         // Exactly one result line is accepted; 17 is the length of "MLDD_FILE_RESULT=".
         var lines = r.Output.Split('\n').Select(x => x.Trim()).Where(x =>

@@ -4,7 +4,7 @@ using System.Text.RegularExpressions;
 
 namespace MinoZa.Updates;
 public sealed class SignedRegistrationRepair(VerifiedFileSetupPackage package, VerifiedInstalledRelease installed,
-    string choiceRoot, string cacheRoot, bool enabled, ICommonSetupProcessRunner? process = null) : IReviewedMaintenanceExecutor
+    string choiceRoot, string cacheRoot, bool enabled, ICommonSetupProcessRunner? runner = null) : IReviewedMaintenanceExecutor
 {
     /// <summary>
     /// Returns the auto-load choice that all unfinished registration journals agree on. It throws
@@ -59,7 +59,7 @@ public sealed class SignedRegistrationRepair(VerifiedFileSetupPackage package, V
         if (PendingChoice(installed, choiceRoot, cancellation) != enabled)
             throw new InvalidDataException("registration_intent_changed");
         using var source = package.LockAndVerify();
-        var result = await (process ?? new WindowsCommonSetupProcessRunner()).Run(
+        var result = await (runner ?? new WindowsCommonSetupProcessRunner()).Run(
             Path.Combine(package.Directory, "Install-Code.ps1"), DesktopHostMode.RepairRegistration,
             plan.Target, enabled, cancellation);
         MaintenanceFailure.ThrowIfFailed(result, "registration_repair_failed");

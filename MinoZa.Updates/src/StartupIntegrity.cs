@@ -156,10 +156,10 @@ public static class StartupIntegrityVerifier
         // Claimed paths are unique, so equal counts plus every reviewed path found means both
         // lists hold exactly the same files.
         if (map.Count != reviewed.Files.Length ||
-            reviewed.Files.Any(f => !map.TryGetValue(f.Path, out var by) ||
-                f.SizeBytes != by.SizeBytes || f.Sha256 != by.Sha256 ||
+            reviewed.Files.Any(f => !map.TryGetValue(f.Path, out var claimed) ||
+                f.SizeBytes != claimed.SizeBytes || f.Sha256 != claimed.Sha256 ||
                 !f.Groups.Order(StringComparer.Ordinal).SequenceEqual(
-                    by.Groups.Order(StringComparer.Ordinal), StringComparer.Ordinal))) {
+                    claimed.Groups.Order(StringComparer.Ordinal), StringComparer.Ordinal))) {
             throw new InvalidDataException("integrity_inventory");
         }
         if (!claims.Files.Any(f => f.Groups.Contains(requiredGroup))) {
@@ -172,23 +172,23 @@ public static class StartupIntegrityVerifier
             ManifestVerifier.Digest(publicMetadata) != publicRelease.Sha256) {
             throw new InvalidDataException("integrity_metadata_hash");
         }
-        var public1 = ReleaseMetadataContract.Read(publicMetadata);
+        var published = ReleaseMetadataContract.Read(publicMetadata);
         // The published description must match the signed identity and name a runtime, helper and
         // desktop file with those roles.
-        if (public1.Product != claims.Product ||
-            public1.Environment != claims.Environment ||
-            public1.Release != claims.Release ||
-            public1.ReleaseId != claims.ReleaseId ||
-            public1.Version != claims.Version ||
-            public1.BuildId != claims.BuildId ||
-            public1.Protocol != claims.Protocol ||
-            !public1.Hosts.Order(StringComparer.Ordinal).SequenceEqual(
+        if (published.Product != claims.Product ||
+            published.Environment != claims.Environment ||
+            published.Release != claims.Release ||
+            published.ReleaseId != claims.ReleaseId ||
+            published.Version != claims.Version ||
+            published.BuildId != claims.BuildId ||
+            published.Protocol != claims.Protocol ||
+            !published.Hosts.Order(StringComparer.Ordinal).SequenceEqual(
                 claims.Hosts.Order(StringComparer.Ordinal), StringComparer.Ordinal) ||
-            !map.TryGetValue(public1.RuntimeFile, out var runtime) ||
+            !map.TryGetValue(published.RuntimeFile, out var runtime) ||
             !runtime.Groups.Contains("cad") ||
-            !map.TryGetValue(public1.HelperFile, out var helper) ||
+            !map.TryGetValue(published.HelperFile, out var helper) ||
             !helper.Groups.Contains("helper") ||
-            !map.TryGetValue(public1.DesktopFile, out var desktop) ||
+            !map.TryGetValue(published.DesktopFile, out var desktop) ||
             !desktop.Groups.Contains("desktop")) {
             throw new InvalidDataException("integrity_metadata_binding");
         }
