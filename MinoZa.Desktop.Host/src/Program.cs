@@ -166,15 +166,14 @@ static class Program {
                 Application.Run(form);
                 return 0;
             }
-            using var application = (Form)ActivationUi.Create(mode == DesktopHostMode.Install,
+            using var application = ActivationUi.Create(mode == DesktopHostMode.Install,
                 language, false, async (target, enabled, configure) => {
                     using var deliveryTransport = Transport();
                     var delivery = new ProductDelivery(runtime, session, deliveryTransport);
                     if (configure) {
-                        var configured = await DeliveryProgress.RunMedia(language,
+                        return await DeliveryProgress.RunMedia(language,
                             (select, selectCatalog, choose, token) => ProductConfiguration.Prepare(session,
                                 (selected, ct) => delivery.Open(Environment.ProcessPath!, selected, DesktopHostMode.Configure, select, ct, selectCatalog, choose), cancellation: token)).Apply(target, enabled);
-                        return configured;
                     }
                     var archive = DeliveryProgress.RunMedia(language, (select, selectCatalog, choose, token) => delivery.Open(Environment.ProcessPath!, target, DesktopHostMode.Install, select, token, selectCatalog, choose));
                     // The continuation returns to the UI thread. The old lease is then disposed

@@ -56,7 +56,7 @@ sealed class CleanupForm : Form
     {
         busy = true; close.Enabled = false;
         try { return await Task.Run(step); }
-        catch (Exception error) when (MaintenanceUi.Expected(error)) { var message = MaintenanceUi.ShowFailure(this, error, language); status.Text = message.Summary; return null; }
+        catch (Exception error) when (MaintenanceUi.Expected(error)) { status.Text = MaintenanceUi.ShowFailure(this, error, language).Summary; return null; }
         finally { busy = false; close.Enabled = true; }
     }
 

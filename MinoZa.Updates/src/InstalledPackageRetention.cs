@@ -146,7 +146,7 @@ public static class InstalledPackageRetention
             string head = Path.Combine(root, "head.json"); RejectExistingLinks(head);
             // An existing head.json is never replaced. It must be 1 to 65,536 bytes and still
             // verify.
-            if (File.Exists(head)) { using FileStream headStream = new(head, FileMode.Open, FileAccess.Read, FileShare.Read); long length = headStream.Length; if (length is < 1 or > 65_536) throw new InvalidDataException("retained_head_size"); using MemoryStream copied = new(); headStream.CopyTo(copied); new ManifestVerifier(shippedPolicy).Verify(copied.ToArray(), DateTimeOffset.UtcNow, historyOnly: true); return new(catalog, archive, manifestHash); }
+            if (File.Exists(head)) { using FileStream headStream = new(head, FileMode.Open, FileAccess.Read, FileShare.Read); if (headStream.Length is < 1 or > 65_536) throw new InvalidDataException("retained_head_size"); using MemoryStream copied = new(); headStream.CopyTo(copied); new ManifestVerifier(shippedPolicy).Verify(copied.ToArray(), DateTimeOffset.UtcNow, historyOnly: true); return new(catalog, archive, manifestHash); }
             string headTemporary = Path.Combine(root, ".mldd-retain-" + Guid.NewGuid().ToString("N") + ".tmp");
             // The first retained catalog becomes the head.
             try { using (FileStream destination = new(headTemporary, FileMode.CreateNew, FileAccess.Write, FileShare.None)) { destination.Write(signedCatalog); destination.Flush(flushToDisk: true); } if (File.Exists(head)) throw new IOException("retained_head_race"); File.Move(headTemporary, head); }

@@ -7,9 +7,8 @@ public static partial class InstalledStateProvider
     public static VerifiedInstallationState Read(string installation, string target, string stateRoot, string archivePath, byte[] signedCatalog, UpdatePolicy shippedPolicy, CancellationToken cancellation = default)
     {
         VerifiedInstalledRelease installed = ReviewedInstalledPackage.Read(installation, target, archivePath, signedCatalog, shippedPolicy, cancellation);
-        bool auto = ReadChoice(installed, stateRoot, cancellation);
         // Apart from the public keys, only RequireStartupIntegrity is carried over from
         // shippedPolicy; the rest comes from the installed release.
-        return new VerifiedInstallationState(installed, auto, StableUpdatePolicy.FromInstallation(installed, shippedPolicy.PublicKeys) with { RequireStartupIntegrity = shippedPolicy.RequireStartupIntegrity });
+        return new VerifiedInstallationState(installed, ReadChoice(installed, stateRoot, cancellation), StableUpdatePolicy.FromInstallation(installed, shippedPolicy.PublicKeys) with { RequireStartupIntegrity = shippedPolicy.RequireStartupIntegrity });
     }
 }

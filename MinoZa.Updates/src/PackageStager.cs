@@ -43,8 +43,7 @@ public static class PackageStager
         await using FileStream input = new(packagePath, FileMode.Open, FileAccess.Read, FileShare.None, 64 * 1024, FileOptions.Asynchronous);
         // The signed size is checked before the whole file is hashed.
         if (input.Length != release.Package.SizeBytes) throw new InvalidDataException("package_size");
-        byte[] packageHash = await SHA256.HashDataAsync(input, cancellation);
-        string digest = Convert.ToHexString(packageHash).ToLowerInvariant();
+        string digest = Convert.ToHexString(await SHA256.HashDataAsync(input, cancellation)).ToLowerInvariant();
         if (digest != release.Package.Sha256) throw new InvalidDataException("package_hash");
         // Hashing leaves the stream at its end, so it is rewound for the archive. leaveOpen is
         // true because the stream is disposed separately.

@@ -202,8 +202,7 @@ public sealed class ProductCleanup(ProductSetupSession session)
             catch (Exception e) when (Expected(e)) { preserved.Add("backup/" + name); }
         }
         // This read is outside any item handler, so a failure here aborts the whole scan.
-        var installed = UpdateWire.Read<JsonElement>(ProductSetupSession.ReadBounded(Path.Combine(session.Installation, "MLDD-INSTALL.json")), 65536);
-        string current = installed.GetProperty("transactionId").GetString()!;
+        string current = UpdateWire.Read<JsonElement>(ProductSetupSession.ReadBounded(Path.Combine(session.Installation, "MLDD-INSTALL.json")), 65536).GetProperty("transactionId").GetString()!;
         // The two most recently closed backups and the installed transaction's backup are always
         // kept. Example: with backups closed 3, 10, 20 and 40 days ago and none current, the 20-
         // and 40-day ones become candidates.
@@ -218,8 +217,7 @@ public sealed class ProductCleanup(ProductSetupSession session)
 
     private static Dictionary<string, string> Files(Source source)
     {
-        var document = UpdateWire.Read<JsonElement>(source.Proof.Manifest, 65536); var array = document.GetProperty("files");
-        return array.EnumerateObject().ToDictionary(x => x.Name, x => x.Value.GetString()!, StringComparer.Ordinal);
+        return UpdateWire.Read<JsonElement>(source.Proof.Manifest, 65536).GetProperty("files").EnumerateObject().ToDictionary(x => x.Name, x => x.Value.GetString()!, StringComparer.Ordinal);
     }
     private static string Receipt(string path, Source source, string? expectedId)
     {

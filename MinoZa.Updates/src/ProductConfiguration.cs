@@ -37,7 +37,7 @@ public sealed class ProductConfiguration
             PackageStager.AssertNoReparseAncestors(session.Choice);
             foreach (var directory in Directory.EnumerateDirectories(session.Choice).Take(256))
             {
-                var name = Path.GetFileName(directory); if (!Regex.IsMatch(name, @"\A[a-f0-9]{32}\z")) continue;
+                if (!Regex.IsMatch(Path.GetFileName(directory), @"\A[a-f0-9]{32}\z")) continue;
                 var journalPath = Path.Combine(directory, "journal.json"); if (!File.Exists(journalPath)) continue;
                 var journal = UpdateWire.Read<JsonElement>(ProductSetupSession.ReadBounded(journalPath), 65536);
                 var state = journal.GetProperty("state").GetString(); if (state != "applying" && state != "recovery-required") continue;

@@ -10,8 +10,8 @@ public static partial class ProductRepair
     {
         var package = await ProductOriginalMaintenance.Resolve(session, DesktopHostMode.Repair, originalMedia, cancellation);
         // Repair always selects auto-load as disabled.
-        var target = ProductOriginalMaintenance.TargetHint(session); var installed = ReadState(session.Installation, target, package, cancellation);
-        return ProductOriginalMaintenance.Selection(session, package, installed, false);
+        var target = ProductOriginalMaintenance.TargetHint(session);
+        return ProductOriginalMaintenance.Selection(session, package, ReadState(session.Installation, target, package, cancellation), false);
     }
 
     public static IReviewedMaintenanceExecutor ExternalExecutor(ProductUpdateSelection selection, ICommonSetupProcessRunner? runner = null) => new Repair(selection, runner);

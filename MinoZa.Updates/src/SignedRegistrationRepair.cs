@@ -81,10 +81,9 @@ public sealed class SignedRegistrationRepair(VerifiedFileSetupPackage package, V
             throw new InvalidDataException("registration_repair_result");
         // After the script, the installed metadata and the recorded choice are read back and must
         // match the requested state.
-        bool finalState = InstalledStateProvider.ReadChoice(InstalledReleaseMetadata.Read(installed.InstallationDirectory,
+        if (InstalledStateProvider.ReadChoice(InstalledReleaseMetadata.Read(installed.InstallationDirectory,
             installed.ReviewedManifest, installed.ManifestSha256, installed.Target, cancellation),
-            choiceRoot, cancellation);
-        if (finalState != enabled) throw new InvalidDataException("registration_choice_result");
+            choiceRoot, cancellation) != enabled) throw new InvalidDataException("registration_choice_result");
         package.RetainInitial(installed.InstallationDirectory, installed.Target, cacheRoot, null, cancellation);
         return new(plan.Mode, plan.Target, null, true, "current", value.GetProperty("registrationState").GetString(), false);
     }

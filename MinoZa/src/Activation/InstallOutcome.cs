@@ -21,8 +21,7 @@ internal sealed record InstallOutcome(int Schema, string Target, bool ConfigureO
         if (marked.Length != 1)
             throw new InvalidDataException("installation_result");
 
-        var json = marked[0][Prefix.Length..];
-        var result = JsonSerializer.Deserialize<InstallOutcome>(json, new JsonSerializerOptions
+        var result = JsonSerializer.Deserialize<InstallOutcome>(marked[0][Prefix.Length..], new JsonSerializerOptions
         {
             PropertyNameCaseInsensitive = true
         }) ?? throw new InvalidDataException("installation_result");
