@@ -35,7 +35,7 @@ public static class InstalledPackageRetention
     {
         cancellation.ThrowIfCancellationRequested();
         // The catalog must be 1 to 65,536 bytes long.
-        if (signedCatalog is null || signedCatalog is not ({ Length: >= 1 } and { Length: <= 65_536 }) || !Path.IsPathFullyQualified(cacheRoot))
+        if (signedCatalog is null || signedCatalog is not ({ Length: >= 1 } and { Length: <= UpdateWire.ManifestLimit }) || !Path.IsPathFullyQualified(cacheRoot))
             throw new InvalidDataException("retained_package_arguments");
         string root = Path.GetFullPath(cacheRoot).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
         // Moves a conflicting file aside under a unique name instead of deleting it. The source
@@ -102,7 +102,7 @@ public static class InstalledPackageRetention
             {
                 long available = (availableSpace ?? (path => new DriveInfo(Path.GetPathRoot(path)!).AvailableFreeSpace))(root);
                 // A 100 MiB package needs at least 116 MiB free, which leaves 16 MiB of headroom.
-                if (available < verified.Package.SizeBytes + 16L * 1024 * 1024) throw new IOException("retained_cache_space");
+                if (available < verified.Package.SizeBytes + PackageStager.SpaceReserveBytes) throw new IOException("retained_cache_space");
                 // The temporary file sits in the cache root, so the final Move is a rename on the
                 // same volume.
                 string retainedTemporary = Path.Combine(root, ".mldd-retain-" + Guid.NewGuid().ToString("N") + ".tmp");
@@ -146,7 +146,7 @@ public static class InstalledPackageRetention
             string head = Path.Combine(root, "head.json"); RejectExistingLinks(head);
             // An existing head.json is never replaced. It must be 1 to 65,536 bytes and still
             // verify.
-            if (File.Exists(head)) { using FileStream headStream = new(head, FileMode.Open, FileAccess.Read, FileShare.Read); if (headStream.Length is < 1 or > 65_536) throw new InvalidDataException("retained_head_size"); using MemoryStream copied = new(); headStream.CopyTo(copied); new ManifestVerifier(shippedPolicy).Verify(copied.ToArray(), DateTimeOffset.UtcNow, historyOnly: true); return new(catalog, archive, manifestHash); }
+            if (File.Exists(head)) { using FileStream headStream = new(head, FileMode.Open, FileAccess.Read, FileShare.Read); if (headStream.Length is < 1 or > UpdateWire.ManifestLimit) throw new InvalidDataException("retained_head_size"); using MemoryStream copied = new(); headStream.CopyTo(copied); new ManifestVerifier(shippedPolicy).Verify(copied.ToArray(), DateTimeOffset.UtcNow, historyOnly: true); return new(catalog, archive, manifestHash); }
             string headTemporary = Path.Combine(root, ".mldd-retain-" + Guid.NewGuid().ToString("N") + ".tmp");
             // The first retained catalog becomes the head.
             try { using (FileStream destination = new(headTemporary, FileMode.CreateNew, FileAccess.Write, FileShare.None)) { destination.Write(signedCatalog); destination.Flush(flushToDisk: true); } if (File.Exists(head)) throw new IOException("retained_head_race"); File.Move(headTemporary, head); }

@@ -29,7 +29,7 @@ public sealed class ProductDelivery
         // When selectCatalog returns null, the catalog is read from CatalogUri, at most 64 KiB.
         var chosen = selectCatalog?.Invoke(); byte[] signed;
         if (chosen is not null) signed = File.ReadAllBytes(chosen);
-        else { await using var response = await transport.Open(CatalogUri(target), cancellation); signed = await UpdateWire.ReadBounded(response, 64 * 1024, cancellation); }
+        else { await using var response = await transport.Open(CatalogUri(target), cancellation); signed = await UpdateWire.ReadBounded(response, UpdateWire.ManifestLimit, cancellation); }
         // The catalog must match the running profile's version and licensed release, and be
         // compatible. An original catalog may have expired.
         ReleaseManifest Verify(byte[] bytes) { var m = verifier.Verify(bytes, DateTimeOffset.UtcNow, VerifiedFileSetupPackage.IsOriginalMode(mode)); if (m.Version != runtime.Profile.Version || m.LicensedRelease != runtime.Profile.LicensedRelease || !verifier.Compatible(m)) throw new InvalidDataException("product_delivery_catalog"); return m; }
@@ -50,7 +50,7 @@ public sealed class ProductDelivery
         // released in reverse order.
         try { for (var directory = root; directory is not null; directory = Path.GetDirectoryName(directory)) directoryHandles.Add(WindowsPathLease.OpenDirectory(directory));
         // Needs the package size plus 16 MiB. For example, a 100 MiB package needs 116 MiB free.
-        if (new DriveInfo(Path.GetPathRoot(root)!).AvailableFreeSpace < catalog.Package.SizeBytes + 16L * 1024 * 1024) throw new IOException("original_download_space");
+        if (new DriveInfo(Path.GetPathRoot(root)!).AvailableFreeSpace < catalog.Package.SizeBytes + PackageStager.SpaceReserveBytes) throw new IOException("original_download_space");
         // The unique temporary name keeps concurrent downloads apart. The finally block deletes
         // the file unless it was moved into place.
         var temporary = Path.Combine(root, ".mldd-original-" + Guid.NewGuid().ToString("N") + ".tmp");

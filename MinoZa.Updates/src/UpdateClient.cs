@@ -84,7 +84,7 @@ public sealed partial class UpdateClient {
    using var linked=CancellationTokenSource.CreateLinkedTokenSource(cancellation);linked.CancelAfter(TimeSpan.FromSeconds(20));
    byte[]? data;
    if(feed is not null)data=await feed.Read(linked.Token);
-   else{await using var response=await transport.Open(policy.FeedUrl,linked.Token);data=await UpdateWire.ReadBounded(response,64*1024,linked.Token);}
+   else{await using var response=await transport.Open(policy.FeedUrl,linked.Token);data=await UpdateWire.ReadBounded(response,UpdateWire.ManifestLimit,linked.Token);}
    if(data==null){SuppressOffer();return Snapshot();}
    var release=verifier.Verify(data,clock.GetUtcNow(),false);
    // An older release suppresses the offer when a feed is set; otherwise the throw is caught below
@@ -126,7 +126,7 @@ public sealed partial class UpdateClient {
   var final=PackagePath(release);
   if(File.Exists(final) && await VerifyPackage(final,release.Package,linked.Token)){WriteCadHint();return final;}
   // A 16 MiB margin is required on top of the package, so a 100 MiB package needs 116 MiB free.
-  if(freeSpace(root)<release.Package.SizeBytes+16*1024*1024)throw new IOException("space");
+  if(freeSpace(root)<release.Package.SizeBytes+PackageStager.SpaceReserveBytes)throw new IOException("space");
   var temp=Path.Combine(root,".download-"+Guid.NewGuid().ToString("N")+".part");
   try{
    await using(var input=await transport.Open(verifier.ValidatePackageUrl(release.Package.Url),linked.Token))
